@@ -38,6 +38,16 @@ namespace Schaltschrank
             addPushbutton<Command>(UiManager.s_commandId, "Import Electric Distribution Boards", board_panel, "IfcImport_32x32.png");
         }
 
+        public static void addPushbutton<T>(string text, string tooltip, RibbonPanel panel, string imageName)
+        {
+            string assemblyPath = typeof(T).Assembly.Location;
+            PushButtonData buttonData = new PushButtonData(text, text, assemblyPath, typeof(T).FullName);
+            buttonData.ToolTip = tooltip;
+            buttonData.AvailabilityClassName = typeof(CommandAvailability).FullName;
+            buttonData.LargeImage = new System.Windows.Media.Imaging.BitmapImage(new Uri(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(assemblyPath), imageName)));
+            panel.AddItem(buttonData);
+        }
+
         public static void addRibbonTab(UIControlledApplication application, string tabName)
         {
             try

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.Exceptions;
 using com.apstex.ifctoolbox.ifc;
 using com.apstex.step.core;
@@ -151,6 +150,50 @@ namespace Schaltschrank
                         mapped);
                     if (instance != null) {
                         shapes.Add(instance, null);
+                    }
+                }
+            }
+
+            return shapes;
+        }
+
+        public Dictionary<Element, ShapeProperties> generateBodyRecursive(
+            IfcProduct product,
+            Transform inverseParentPlacement,
+            Transform extrFaceOrientation
+        )
+        {
+            Dictionary<Element, ShapeProperties> shapes = new Dictionary<Element, ShapeProperties>();
+            Transform relativePlacement = inverseParentPlacement * m_ifcUtils.getGlobalPlacement(product.getObjectPlacement());
+
+            IfcProductDefinitionShape productShape = product.getRepresentation() as IfcProductDefinitionShape;
+            if (productShape != null) {
+                LIST reps = productShape.getRepresentations();
+                for (int i = 0; i < reps.size(); i++) {
+                    IfcShapeRepresentation rep = reps.get(i) as IfcShapeRepresentation;
+                    if (rep != null) {
+                        string repIdentifier = rep.getRepresentationIdentifier().ToString();
+                        if (repIdentifier == "Body" || repIdentifier == "Clearance") {
+                            foreach (KeyValuePair<Element, ShapeProperties> shape in generateBody(rep, relativePlacement, extrFaceOrientation)) {
+                                shapes.Add(shape.Key, shape.Value);
+                            }
+                        }
+                    }
+                }
+            }
+
+            // ports and nested boards are generated on their own
+            SET aggrs = product.getIsDecomposedBy_Inverse();
+            if (aggrs != null) {
+                for (int i = 0; i < aggrs.size(); i++) {
+                    SET parts = (aggrs.get(i) as IfcRelAggregates).getRelatedObjects();
+                    for (int j = 0; j < parts.size(); j++) {
+                        IfcProduct part = parts.get(j) as IfcProduct;
+                        if (part != null && !(part is IfcDistributionPort) && !(part is IfcElectricDistributionBoard)) {
+                            foreach (KeyValuePair<Element, ShapeProperties> shape in generateBodyRecursive(part, inverseParentPlacement, extrFaceOrientation)) {
+                                shapes.Add(shape.Key, shape.Value);
+                            }
+                        }
                     }
                 }
             }
@@ -617,6 +660,53 @@ namespace Schaltschrank
             }
 
             return curveArr;
+        }
+
+        private CurveArray generatePolycurveLoop(
+            IfcIndexedPolyCurve polyCurve,
+            Transform localPlacement
+        )
+        {
+            IfcCartesianPointList pointList = polyCurve.getPoints();
+            LIST coordList = pointList is IfcCartesianPointList2D
+                ? (pointList as IfcCartesianPointList2D).getCoordList()
+                : (pointList as IfcCartesianPointList3D).getCoordList();
+            List<XYZ> points = new List<XYZ>();
+            foreach (LIST coordinates in coordList) {
+                points.Add(m_ifcUtils.getPoint(coordinates));
+            }
+
+            LIST segments = polyCurve.getSegments();
+            if (segments == null || segments.size() == 0) {
+                return generateArbitraryFacettedClosedLoopCurves(points, localPlacement);
+            }
+
+            CurveArray loop = new CurveArray();
+            foreach (object segment in segments) {
+                IfcLineIndex lineIndex = segment as IfcLineIndex;
+                IfcArcIndex arcIndex = segment as IfcArcIndex;
+                if (lineIndex != null) {
+                    List<XYZ> linePoints = new List<XYZ>();
+                    foreach (IfcPositiveInteger index in lineIndex) {
+                        linePoints.Add(points[index.getValue() - 1]);
+                    }
+                    foreach (Curve line in generateProfileLineSegments(linePoints, localPlacement)) {
+                        loop.Append(line);
+                    }
+                }
+                else if (arcIndex != null) {
+                    Curve arc = generateProfileArcSegment(
+                            points[(arcIndex.get(0) as IfcPositiveInteger).getValue() - 1],
+                            points[(arcIndex.get(1) as IfcPositiveInteger).getValue() - 1],
+                            points[(arcIndex.get(2) as IfcPositiveInteger).getValue() - 1],
+                            localPlacement);
+                    if (arc != null) {
+                        loop.Append(arc);
+                    }
+                }
+            }
+
+            return loop.IsEmpty ? null : loop;
         }
 
         private CurveArray generatePolylineLoop(

@@ -79,6 +79,30 @@ namespace Schaltschrank
             return replace;
         }
 
+        public bool readIfcFile()
+        {
+            OpenFileDialog openFileDialog = new OpenFileDialog();
+            openFileDialog.Filter = "IFC files (*.ifc)|*.ifc";
+            if (openFileDialog.ShowDialog() != DialogResult.OK)
+            {
+                return false;
+            }
+            return readIfcFile(openFileDialog.FileName);
+        }
+
+        public bool readIfcFile(string fileName)
+        {
+            m_copyFileName = Path.GetTempFileName();
+            if (createFileCopyWithReplacedTextIfNecessary(fileName, m_copyFileName, "'IFC4X3'", "'IFC4'"))
+            {
+                fileName = m_copyFileName;
+            }
+            m_context.lenghtUnitConversionFactor = mmtoFeet;
+            m_context.Model = new com.apstex.ifctoolbox.ifcmodel.IfcModel();
+            m_context.Model.readStepFile(fileName);
+            return true;
+        }
+
         public bool importElectricalDistributionBoards()
         {
             bool success = false;
@@ -138,6 +162,20 @@ namespace Schaltschrank
                 if (transform != null)
                 {
                     if (importTransformer(transform)!=null)
+                    {
+                        success = true;
+                    }
+                }
+            }
+            distBoardClassTemplate = (java.lang.Class)typeof(IfcBuildingElementProxy);
+            java.util.Iterator IfcBuildingElementProxyInstances = m_context.Model.getCollection(distBoardClassTemplate).iterator();
+
+            while (IfcBuildingElementProxyInstances.hasNext())
+            {
+                IfcBuildingElementProxy wallBox = IfcBuildingElementProxyInstances.next() as IfcBuildingElementProxy;
+                if (wallBox != null && wallBox.getDecomposes_Inverse() == null)
+                {
+                    if (importWallBox(wallBox) != null)
                     {
                         success = true;
                     }

@@ -1,8 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using com.apstex.ifctoolbox.ifc;
-using com.apstex.ifctoolbox.ifcutils;
-using com.apstex.jsdai;
 using com.apstex.step.core;
 using System;
 using System.Collections.Generic;

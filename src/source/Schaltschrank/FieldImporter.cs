@@ -162,6 +162,10 @@ namespace Schaltschrank {
 			return ret;
 		}
 
+		public List<IfcDistributionPort> getLocalPorts(IfcElement part) {
+			return getLocalPorts(part.getHasPorts_Inverse(), part.getIsDecomposedBy_Inverse());
+		}
+
 		public List<IfcDistributionPort> getLocalPorts(SET ports, SET aggrs) {
 
 			List<IfcDistributionPort> localPorts = new List<IfcDistributionPort>();
@@ -256,7 +260,7 @@ namespace Schaltschrank {
 							if(isBusbar(port)) {
 								PlanarFace flatF = m_revitUtils.GetPlanarFaceByNormal(generatedGeoms.Keys.ElementAt(0), openDir);
 
-								Connector connDuct = m_connectorImporter.CreateDuctConnector(m_doc, flatF);
+								ConnectorElement connDuct = m_connectorImporter.CreateDuctConnector(m_doc, flatF);
 								Autodesk.Revit.DB.XYZ connDuctDirection = connDuct.CoordinateSystem.BasisX.Normalize();
 
 								double angleRad = pt.BasisX.Normalize().DistanceTo(connDuctDirection);
