@@ -1533,8 +1533,8 @@ namespace Schaltschrank
 
                 curvesList.Append(innerCurves);
 
-                x -= thickness;
-                y -= thickness;
+                x -= 2 * thickness;
+                y -= 2 * thickness;
 
                 nISd = new XYZ(-x * 0.5, -y * 0.5, 0);
                 nISn = new XYZ(x * 0.5, -y * 0.5, 0);
