@@ -151,7 +151,7 @@ namespace Schaltschrank.Tests
         }
 
         [Fact]
-        public void Transformer_BecomesAFamilyWithElectricalConnectorAndPropertySets()
+        public void Transformer_BecomesAFamilyWithPartElectricalConnectorAndPropertySets()
         {
             Document project = ImportNew(Data("board.ifc"));
 
@@ -159,6 +159,11 @@ namespace Schaltschrank.Tests
             Document trafo = Edit(project, "T1");
             Assert.Equal("T1", Assert.Single(All<ModelText>(trafo)).Text);
             Assert.Equal("(-750,-450,0)-(750,450,1800)", Mm(All<Extrusion>(trafo).First()));
+
+            // the part: a nested family placed in the transformer's, drawn relative to the transformer
+            Assert.Equal(new[] { "T1 Fan" }, Families(trafo));
+            Equal(XYZ.Zero, Instance(trafo, "T1 Fan").GetTransform().Origin);
+            Assert.Equal("(750,-300,0)-(950,300,400)", Mm(Assert.Single(All<Extrusion>(Edit(trafo, "T1 Fan")))));
 
             ConnectorElement connector = Assert.Single(All<ConnectorElement>(trafo));
             Assert.Equal(Domain.DomainElectrical, connector.Domain);

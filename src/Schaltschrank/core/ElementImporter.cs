@@ -183,6 +183,7 @@ namespace Schaltschrank
                                 if (fieldImporter.generateField(inverseParentPlacement, new List<IfcDistributionPort>(), true))
                                 {
                                     success = true;
+                                    fieldImporter.finishAndPlace(Autodesk.Revit.DB.Transform.Identity);
                                 }
                             }
                         }
