@@ -140,7 +140,12 @@ namespace Schaltschrank.Tests
             FamilyInstance member = (FamilyInstance)project.GetElement(Assert.Single(group.GetMemberIds()));
             Assert.Equal("Anlage G UV-A", member.Symbol.Family.Name);
             Equal(Feet(500, 0, 0), member.GetTransform().Origin);
-            Assert.Equal(new[] { "Anlage G UV-A Feld A1" }, Families(Edit(project, "Anlage G UV-A")));
+            // the nested board's family: its own plinth and label, its field a nested family above it
+            Document board = Edit(project, "Anlage G UV-A");
+            Assert.Equal(new[] { "Anlage G UV-A Feld A1" }, Families(board));
+            Assert.Equal("(-300,-250,0)-(300,250,300)", Mm(Assert.Single(All<Extrusion>(board))));
+            Assert.Equal(300, Math.Round(Assert.Single(All<ModelText>(board)).get_BoundingBox(null).Min.Z * Ft));
+            Assert.Equal("(-250,-150,300)-(250,150,2000)", Mm(Assert.Single(All<Extrusion>(Edit(board, "Anlage G UV-A Feld A1")))));
             Assert.DoesNotContain("Anlage G", Families(project));
 
             // Siemens_Import_Preference is left out

@@ -182,14 +182,15 @@ namespace Schaltschrank
                 }
             }
 
-            // ports and nested boards are generated on their own
+            // ports, nested boards and a board's fields are generated on their own
             SET aggrs = product.getIsDecomposedBy_Inverse();
             if (aggrs != null) {
                 for (int i = 0; i < aggrs.size(); i++) {
                     SET parts = (aggrs.get(i) as IfcRelAggregates).getRelatedObjects();
                     for (int j = 0; j < parts.size(); j++) {
                         IfcProduct part = parts.get(j) as IfcProduct;
-                        if (part != null && !(part is IfcDistributionPort) && !(part is IfcElectricDistributionBoard)) {
+                        if (part != null && !(part is IfcDistributionPort) && !(part is IfcElectricDistributionBoard)
+                            && !(product is IfcElectricDistributionBoard && part is IfcBuildingElementPart)) {
                             foreach (KeyValuePair<Element, ShapeProperties> shape in generateBodyRecursive(part, inverseParentPlacement, extrFaceOrientation)) {
                                 shapes.Add(shape.Key, shape.Value);
                             }
