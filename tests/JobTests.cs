@@ -181,6 +181,25 @@ namespace Schaltschrank.Tests
             Assert.Equal("Siemens", Value(trafo, "Manufacturer"));
             Assert.Equal("20000", Value(trafo, "PrimaryVoltage"));
             Assert.Equal("1000000", Value(trafo, "Rated power (IFC)"));
+
+            // the label stands on top of the body: on its highest horizontal extrusion, else in the middle of its box
+            Document labels = ImportNew(Ifc(Base + @"#10=IFCTRANSFORMER('a',$,'A',$,$,$,#13,$,$);
+#11=IFCTRANSFORMER('b',$,'B',$,$,$,#17,$,$);
+#12=IFCCARTESIANPOINT((1000.,500.,0.));
+#13=IFCPRODUCTDEFINITIONSHAPE($,$,(#14));
+#14=IFCSHAPEREPRESENTATION($,'Body','SweptSolid',(#15));
+#15=IFCEXTRUDEDAREASOLID(#6,#16,#2,100.);
+#16=IFCAXIS2PLACEMENT3D(#12,$,$);
+#17=IFCPRODUCTDEFINITIONSHAPE($,$,(#18));
+#18=IFCSHAPEREPRESENTATION($,'Body','Tessellation',(#19));
+#19=IFCPOLYGONALFACESET(#20,.T.,(#21,#22,#23,#24),$);
+#20=IFCCARTESIANPOINTLIST3D(((200.,200.,0.),(300.,200.,0.),(200.,300.,0.),(200.,200.,100.)));
+#21=IFCINDEXEDPOLYGONALFACE((1,3,2));
+#22=IFCINDEXEDPOLYGONALFACE((1,2,4));
+#23=IFCINDEXEDPOLYGONALFACE((2,3,4));
+#24=IFCINDEXEDPOLYGONALFACE((3,1,4));"));
+            Equal(Feet(1000, 500, 100), ((LocationPoint)Assert.Single(All<ModelText>(Edit(labels, "A"))).Location).Point);
+            Equal(Feet(250, 250, 100), ((LocationPoint)Assert.Single(All<ModelText>(Edit(labels, "B"))).Location).Point);
         }
 
         [Fact]
@@ -213,10 +232,11 @@ namespace Schaltschrank.Tests
                 "(-80,-80,800)-(80,80,805)",       // circle with a void
                 "(-200,-150,800)-(200,150,805)",   // composite: rectangle
                 "(-50,-50,800)-(50,50,805)",       //   and circle
+                "(-200,60,800)-(-50,140,805)",     // composite curve: a trimmed circle off the origin, with a void
                 "(-300,-250,0)-(300,250,1200)",    // clearance
             }, extrusions.Select(Mm));
             // planar faces: two caps and one for each straight edge, voids included
-            Assert.Equal(new[] { 6, 10, 2, 2, 6, 5, 10, 6, 6, 2, 6 },
+            Assert.Equal(new[] { 6, 10, 2, 2, 6, 5, 10, 6, 6, 2, 9, 6 },
                 extrusions.Select(e => ((Solid)e.get_Geometry(new Options()).Single()).Faces.Size));
 
             // the hollow rectangle's wall: 10 mm all round
@@ -224,6 +244,8 @@ namespace Schaltschrank.Tests
                 .Cast<PlanarFace>().Where(f => f.FaceNormal.Z == 0 && f.FaceNormal.Y == 0).Select(f => Math.Round(f.Origin.X * 304.8, 3)).OrderBy(x => x));
             Assert.Equal("(-110,-20,690)-(110,20,800)", Mm(Assert.Single(All<Revolution>(box))));
             Assert.Equal("(0,0,900)-(100,100,1000)", Mm(Assert.Single(All<DirectShape>(box))));
+            // a mapped item whose map gives no body (an I-shape profile) is left out
+            Assert.Equal(new[] { "S_MappedRep_73" }, Families(box));
             Equal(Feet(0, 0, 1100), Instance(box, "S_MappedRep_73").GetTransform().Origin);
             Assert.Equal("(-15,-15,0)-(15,15,30)", Mm(Assert.Single(All<Extrusion>(Edit(box, "S_MappedRep_73")))));
 

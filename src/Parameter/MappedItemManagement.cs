@@ -61,8 +61,10 @@ namespace Schaltschrank
 			else
 			{
 				MappedRepresentation mrep = new MappedRepresentation();
-				mrep.init(this.m_context, representationMap);
-				mrep.generateFamily();
+				if (!mrep.init(this.m_context, representationMap) || !mrep.generateFamily())
+				{
+					return null;
+				}
 
 				m_mainMappedItems.Add(representationMap, mrep);
 

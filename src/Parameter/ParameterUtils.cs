@@ -32,7 +32,7 @@ namespace Schaltschrank
 
 			try
 			{
-				string tempFile = Path.GetTempFileName() + ".txt";
+				string tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
 				File.Create(tempFile).Close();
 
 				m_app.SharedParametersFilename = tempFile;
@@ -58,8 +58,7 @@ namespace Schaltschrank
 					binding = m_app.Create.NewTypeBinding(m_cats);
 				}
 
-				m_uiApp.ActiveUIDocument.Document.ParameterBindings.Insert(def, binding, group);
-				result = true;
+				result = m_uiApp.ActiveUIDocument.Document.ParameterBindings.Insert(def, binding, group);
 			}
 			catch (Exception ex)
 			{

@@ -450,12 +450,12 @@ namespace Schaltschrank
                                         IfcTrimmedCurve trimmedCurve = curve as IfcTrimmedCurve;
                                         if (trimmedCurve != null) {
                                             List<XYZ> trimEndPoints = new List<XYZ>();
-                                            foreach (IfcCartesianPoint point in trimmedCurve.getTrim1()) {
+                                            foreach (IfcCartesianPoint point in trimmedCurve.getTrim1().OfType<IfcCartesianPoint>()) {
                                                 if (point != null) {
                                                     trimEndPoints.Add(m_ifcUtils.getPoint(point));
                                                 }
                                             }
-                                            foreach (IfcCartesianPoint point in trimmedCurve.getTrim2()) {
+                                            foreach (IfcCartesianPoint point in trimmedCurve.getTrim2().OfType<IfcCartesianPoint>()) {
                                                 if (point != null) {
                                                     trimEndPoints.Add(m_ifcUtils.getPoint(point));
                                                 }
@@ -571,12 +571,12 @@ namespace Schaltschrank
                                             IfcTrimmedCurve trimmedCurve = comp_curve as IfcTrimmedCurve;
                                             if (trimmedCurve != null) {
                                                 List<XYZ> trimEndPoints = new List<XYZ>();
-                                                foreach (IfcCartesianPoint point in trimmedCurve.getTrim1()) {
+                                                foreach (IfcCartesianPoint point in trimmedCurve.getTrim1().OfType<IfcCartesianPoint>()) {
                                                     if (point != null) {
                                                         trimEndPoints.Add(m_ifcUtils.getPoint(point));
                                                     }
                                                 }
-                                                foreach (IfcCartesianPoint point in trimmedCurve.getTrim2()) {
+                                                foreach (IfcCartesianPoint point in trimmedCurve.getTrim2().OfType<IfcCartesianPoint>()) {
                                                     if (point != null) {
                                                         trimEndPoints.Add(m_ifcUtils.getPoint(point));
                                                     }
@@ -982,8 +982,8 @@ namespace Schaltschrank
                         XYZ end = localTransform.OfPoint(localTrim[1]);
                         end = m_revitUtils.Project(localPlane2, end);
 
-                        XYZ sDir = localPlane2.XVec.CrossProduct(start);
-                        XYZ eDir = localPlane2.XVec.CrossProduct(end);
+                        XYZ sDir = localPlane2.XVec.CrossProduct(start - localPlane2.Origin);
+                        XYZ eDir = localPlane2.XVec.CrossProduct(end - localPlane2.Origin);
 
                         double sAngle;
                         double eAngle;
@@ -991,20 +991,20 @@ namespace Schaltschrank
                         XYZ norm = localPlane2.XVec.CrossProduct(localPlane2.YVec);
 
                         if (sDir.DotProduct(norm) < 0) {
-                            sAngle = 2 * Math.PI - localPlane2.XVec.AngleTo(start);
+                            sAngle = 2 * Math.PI - localPlane2.XVec.AngleTo(start - localPlane2.Origin);
                         }
                         else {
-                            sAngle = localPlane2.XVec.AngleTo(start);
+                            sAngle = localPlane2.XVec.AngleTo(start - localPlane2.Origin);
                         }
                         if (eDir.DotProduct(norm) < 0) {
-                            eAngle = 2 * Math.PI - localPlane2.XVec.AngleTo(end);
+                            eAngle = 2 * Math.PI - localPlane2.XVec.AngleTo(end - localPlane2.Origin);
                         }
                         else {
-                            eAngle = localPlane2.XVec.AngleTo(end);
+                            eAngle = localPlane2.XVec.AngleTo(end - localPlane2.Origin);
                         }
 
                         XYZ mid = (start + end) / 2.0;
-                        if (sAngle < eAngle & senseAgreement || sAngle > eAngle & !senseAgreement) {
+                        if ((eAngle - sAngle + 2 * Math.PI) % (2 * Math.PI) < Math.PI == senseAgreement) {
                             XYZ inter = localPlane2.Origin + localRadius * (mid - localPlane2.Origin).Normalize();
                             points.Add(Arc.Create(start, end, inter));
                         }
@@ -1096,8 +1096,8 @@ namespace Schaltschrank
                         XYZ end = localTransform.OfPoint(localTrim[1]);
                         end = m_revitUtils.Project(localPlane3, end);
 
-                        XYZ sDir = localPlane3.XVec.CrossProduct(start);
-                        XYZ eDir = localPlane3.XVec.CrossProduct(end);
+                        XYZ sDir = localPlane3.XVec.CrossProduct(start - localPlane3.Origin);
+                        XYZ eDir = localPlane3.XVec.CrossProduct(end - localPlane3.Origin);
 
                         double sAngle;
                         double eAngle;
@@ -1105,20 +1105,20 @@ namespace Schaltschrank
                         XYZ norm = localPlane3.XVec.CrossProduct(localPlane3.YVec);
 
                         if (sDir.DotProduct(norm) < 0) {
-                            sAngle = 2 * Math.PI - localPlane3.XVec.AngleTo(start);
+                            sAngle = 2 * Math.PI - localPlane3.XVec.AngleTo(start - localPlane3.Origin);
                         }
                         else {
-                            sAngle = localPlane3.XVec.AngleTo(start);
+                            sAngle = localPlane3.XVec.AngleTo(start - localPlane3.Origin);
                         }
                         if (eDir.DotProduct(norm) < 0) {
-                            eAngle = 2 * Math.PI - localPlane3.XVec.AngleTo(end);
+                            eAngle = 2 * Math.PI - localPlane3.XVec.AngleTo(end - localPlane3.Origin);
                         }
                         else {
-                            eAngle = localPlane3.XVec.AngleTo(end);
+                            eAngle = localPlane3.XVec.AngleTo(end - localPlane3.Origin);
                         }
 
                         XYZ mid = (start + end) / 2.0;
-                        if (sAngle < eAngle & senseAgreement || sAngle > eAngle & !senseAgreement) {
+                        if ((eAngle - sAngle + 2 * Math.PI) % (2 * Math.PI) < Math.PI == senseAgreement) {
                             XYZ inter = localPlane3.Origin + localRadius * (mid - localPlane3.Origin).Normalize();
                             innerpoints.Add(Arc.Create(start, end, inter));
                         }

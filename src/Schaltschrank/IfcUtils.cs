@@ -172,6 +172,7 @@ namespace Schaltschrank
                         basisX = XYZ.BasisX;
                     }
 
+                    basisX = (basisX - basisX.DotProduct(basisZ) * basisZ).Normalize();
                     XYZ basisY = basisZ.CrossProduct(basisX);
 
                     trans = Transform.Identity;

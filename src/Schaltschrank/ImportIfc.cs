@@ -209,7 +209,7 @@ namespace Schaltschrank
             {
                 newName = string.Format(name + " {0:D}", ++count);
             }
-            while (m_revitUtils.getFamily(m_mainDoc, newName) != null)
+            while (m_revitUtils.getFamily(m_mainDoc, newName) != null || m_revitUtils.getGroup(m_mainDoc, newName) != null)
             {
                 newName = string.Format(name + " {0:D}", ++count);
             }
@@ -268,6 +268,10 @@ namespace Schaltschrank
                         m_familyExisting = true;
                     }
                 }
+                else
+                {
+                    tmpFamilyDoc.Close(false);
+                }
             }
 
             return (familyInstance != null);
@@ -302,6 +306,10 @@ namespace Schaltschrank
                     {
                         m_familyExisting = true;
                     }
+                }
+                else
+                {
+                    tmpFamilyDoc.Close(false);
                 }
             }
             return familyInstance;
@@ -346,6 +354,10 @@ namespace Schaltschrank
                     {
                         m_familyExisting = true;
                     }
+                }
+                else
+                {
+                    tmpFamilyDoc.Close(false);
                 }
             }
 

@@ -185,9 +185,10 @@ namespace Schaltschrank
             iter.Reset();
             while (iter.MoveNext())
             {
-                foundPlane = iter.Current as ReferencePlane;
-                if (foundPlane.Name.Equals(name))
+                ReferencePlane plane = iter.Current as ReferencePlane;
+                if (plane.Name.Equals(name))
                 {
+                    foundPlane = plane;
                     break;
                 }
             }
@@ -204,9 +205,10 @@ namespace Schaltschrank
             iter.Reset();
             while (iter.MoveNext())
             {
-                foundView = iter.Current as View;
-                if (foundView.Name.Equals(name))
+                View view = iter.Current as View;
+                if (view.Name.Equals(name))
                 {
+                    foundView = view;
                     break;
                 }
             }
@@ -237,7 +239,7 @@ namespace Schaltschrank
                         //if color has not been set before, get or create material
                         if (subCategory.Material == null)
                         {
-                            Material mat = getMaterial(doc, categoryName);
+                            Material mat = getMaterial(doc, categoryName + "_Material");
                             if (mat == null)
                             {
                                 ElementId newMatId = Material.Create(doc, categoryName + "_Material");
@@ -253,7 +255,7 @@ namespace Schaltschrank
                     {
                         subCategory = doc.Settings.Categories.NewSubcategory(familyCategory, categoryName);
 
-                        Material mat = getMaterial(doc, categoryName);
+                        Material mat = getMaterial(doc, categoryName + "_Material");
                         if (mat == null)
                         {
                             ElementId newMatId = Material.Create(doc, categoryName + "_Material");
@@ -909,6 +911,7 @@ namespace Schaltschrank
             BRepBuilderGeometryId face3Index = bBuilder.AddFace(BRepBuilderSurfaceGeometry.Create(p3, null), true);
             BRepBuilderGeometryId face4Index = bBuilder.AddFace(BRepBuilderSurfaceGeometry.Create(p4, null), false);
             BRepBuilderGeometryId face5Index = bBuilder.AddFace(BRepBuilderSurfaceGeometry.Create(p6, null), false);
+            BRepBuilderGeometryId face6Index = bBuilder.AddFace(BRepBuilderSurfaceGeometry.Create(p5, null), true);
             BRepBuilderEdgeGeometry edge1 = BRepBuilderEdgeGeometry.Create(new XYZ(100, 0, 0), new XYZ(100, 100, 0));
             BRepBuilderEdgeGeometry edge2 = BRepBuilderEdgeGeometry.Create(new XYZ(100, 100, 0), new XYZ(0, 100, 0));
             BRepBuilderEdgeGeometry edge3 = BRepBuilderEdgeGeometry.Create(new XYZ(0, 100, 0), new XYZ(0, 0, 0));
@@ -938,6 +941,7 @@ namespace Schaltschrank
             BRepBuilderGeometryId face3loop1 = bBuilder.AddLoop(face3Index);
             BRepBuilderGeometryId face4loop1 = bBuilder.AddLoop(face4Index);
             BRepBuilderGeometryId face5loop1 = bBuilder.AddLoop(face5Index);
+            BRepBuilderGeometryId face6loop1 = bBuilder.AddLoop(face6Index);
             bBuilder.AddCoEdge(face1loop1, id1, true);
             bBuilder.AddCoEdge(face1loop1, id4, true);
             bBuilder.AddCoEdge(face1loop1, id3, true);
@@ -968,6 +972,12 @@ namespace Schaltschrank
             bBuilder.AddCoEdge(face5loop1, id9, true);
             bBuilder.FinishLoop(face5loop1);
             bBuilder.FinishFace(face5Index);
+            bBuilder.AddCoEdge(face6loop1, id4, false);
+            bBuilder.AddCoEdge(face6loop1, id12, false);
+            bBuilder.AddCoEdge(face6loop1, id8, true);
+            bBuilder.AddCoEdge(face6loop1, id11, true);
+            bBuilder.FinishLoop(face6loop1);
+            bBuilder.FinishFace(face6Index);
             bBuilder.Finish();
 
             return bBuilder;

@@ -388,7 +388,7 @@ namespace Schaltschrank
                                                 bbox = m_revitUtils.Add(bbox, elem.Key.get_BoundingBox(null));
                                             }
                                         }
-                                        labelPos = new XYZ((bbox.Max.X + bbox.Min.X) / 2, (bbox.Max.Y + bbox.Min.Y) / 2, bbox.Max.Z) / 2;
+                                        labelPos = new XYZ((bbox.Max.X + bbox.Min.X) / 2, (bbox.Max.Y + bbox.Min.Y) / 2, bbox.Max.Z);
 
                                         using (Transaction ts = new Transaction(m_doc))
                                         {
@@ -419,7 +419,7 @@ namespace Schaltschrank
                                             }
                                         }
                                         labelPlane = newext.Sketch.SketchPlane;
-                                        labelPos = newext.EndOffset* labelPlane.GetPlane().Normal;
+                                        labelPos = labelPlane.GetPlane().Origin + newext.EndOffset* labelPlane.GetPlane().Normal;
                                     }
                                 }
                                 success = true;
@@ -605,7 +605,10 @@ namespace Schaltschrank
 
                         if (port != null)
                         {
-                            generatePort(port, inverseParentPlacement);
+                            if (generatePort(port, inverseParentPlacement))
+                            {
+                                success = true;
+                            }
                         }
                     }
                 }
