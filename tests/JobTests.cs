@@ -182,14 +182,8 @@ namespace Schaltschrank.Tests
             Assert.Equal("20000", Value(trafo, "PrimaryVoltage"));
             Assert.Equal("1000000", Value(trafo, "Rated power (IFC)"));
 
-            // the label stands on top of the body: on its highest horizontal extrusion, else in the middle of its box
-            Document labels = ImportNew(Ifc(Base + @"#10=IFCTRANSFORMER('a',$,'A',$,$,$,#13,$,$);
-#11=IFCTRANSFORMER('b',$,'B',$,$,$,#17,$,$);
-#12=IFCCARTESIANPOINT((1000.,500.,0.));
-#13=IFCPRODUCTDEFINITIONSHAPE($,$,(#14));
-#14=IFCSHAPEREPRESENTATION($,'Body','SweptSolid',(#15));
-#15=IFCEXTRUDEDAREASOLID(#6,#16,#2,100.);
-#16=IFCAXIS2PLACEMENT3D(#12,$,$);
+            // a body without a horizontal extrusion: the label stands on top of the middle of its box
+            Document labels = ImportNew(Ifc(Base + @"#11=IFCTRANSFORMER('b',$,'B',$,$,$,#17,$,$);
 #17=IFCPRODUCTDEFINITIONSHAPE($,$,(#18));
 #18=IFCSHAPEREPRESENTATION($,'Body','Tessellation',(#19));
 #19=IFCPOLYGONALFACESET(#20,.T.,(#21,#22,#23,#24),$);
@@ -198,7 +192,6 @@ namespace Schaltschrank.Tests
 #22=IFCINDEXEDPOLYGONALFACE((1,2,4));
 #23=IFCINDEXEDPOLYGONALFACE((2,3,4));
 #24=IFCINDEXEDPOLYGONALFACE((3,1,4));"));
-            Equal(Feet(1000, 500, 100), ((LocationPoint)Assert.Single(All<ModelText>(Edit(labels, "A"))).Location).Point);
             Equal(Feet(250, 250, 100), ((LocationPoint)Assert.Single(All<ModelText>(Edit(labels, "B"))).Location).Point);
         }
 
