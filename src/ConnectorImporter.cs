@@ -18,25 +18,25 @@ namespace Schaltschrank {
         }
 
         public Autodesk.Revit.DB.ConnectorElement CreateElectricConnector(string description, Autodesk.Revit.DB.PlanarFace face, double voltage, double load) {
-            Autodesk.Revit.DB.ConnectorElement connectorElementE = null;
+            Autodesk.Revit.DB.ConnectorElement connectorElement = null;
 
             using (Autodesk.Revit.DB.Transaction t = new Autodesk.Revit.DB.Transaction(m_doc)) {
                 try {
                     t.Start("set connector");
 
-                    connectorElementE = ConnectorElement.CreateElectricalConnector(m_doc,  ElectricalSystemType.PowerBalanced, face.Reference);
+                    connectorElement = ConnectorElement.CreateElectricalConnector(m_doc,  ElectricalSystemType.PowerBalanced, face.Reference);
 
-                    Parameter paraDesc = connectorElementE.get_Parameter(BuiltInParameter.RBS_CONNECTOR_DESCRIPTION);
+                    Parameter paraDesc = connectorElement.get_Parameter(BuiltInParameter.RBS_CONNECTOR_DESCRIPTION);
                     paraDesc.Set( description);
-                    connectorElementE.get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_NUMBER).Set( "30");
-                    Parameter paraNumber = connectorElementE.get_Parameter(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES);
+                    connectorElement.get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_NUMBER).Set( "30");
+                    Parameter paraNumber = connectorElement.get_Parameter(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES);
                     paraNumber.Set( 1);
-                    connectorElementE.get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_PHASE).Set( 1);
+                    connectorElement.get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_PHASE).Set( 1);
 
                     double conversion = 10.763910416709722; // m*m -> ft*ft
 
-                    connectorElementE.get_Parameter(BuiltInParameter.RBS_ELEC_VOLTAGE).Set( voltage * conversion);
-                    connectorElementE.get_Parameter(BuiltInParameter.RBE_ELEC_APPARENT_LOAD).Set( load * conversion);
+                    connectorElement.get_Parameter(BuiltInParameter.RBS_ELEC_VOLTAGE).Set( voltage * conversion);
+                    connectorElement.get_Parameter(BuiltInParameter.RBE_ELEC_APPARENT_LOAD).Set( load * conversion);
                     t.Commit();
                 }
                 catch (System.Exception ex) {
@@ -44,16 +44,16 @@ namespace Schaltschrank {
                     throw ex;
                 }
             }
-            return connectorElementE;
+            return connectorElement;
         }
 
         public Autodesk.Revit.DB.ConnectorElement CreateDuctConnector(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.PlanarFace face) {
-            Autodesk.Revit.DB.ConnectorElement ConnectorElementD = null;
+            Autodesk.Revit.DB.ConnectorElement connectorElement = null;
             using (Autodesk.Revit.DB.Transaction t = new Autodesk.Revit.DB.Transaction(doc)) {
                 try {
                     t.Start("set connector");
 
-                    ConnectorElementD =  ConnectorElement.CreateDuctConnector(doc, DuctSystemType.ReturnAir, ConnectorProfileType.Rectangular, face.Reference);
+                    connectorElement =  ConnectorElement.CreateDuctConnector(doc, DuctSystemType.ReturnAir, ConnectorProfileType.Rectangular, face.Reference);
 
                     t.Commit();
                 }
@@ -62,7 +62,7 @@ namespace Schaltschrank {
                     throw ex;
                 }
             }
-            return ConnectorElementD;
+            return connectorElement;
         }
     }
 }

@@ -37,9 +37,9 @@ namespace Schaltschrank
             m_connectorImporter = new ConnectorImporter(m_context, doc);
         }
 
-        public bool importTrans(IfcTransformer trans, string trafoName)
+        public bool importTransformer(IfcTransformer transformer, string trafoName)
         {
-            if(trans == null)
+            if(transformer == null)
             {
                 return false;
             }
@@ -50,7 +50,7 @@ namespace Schaltschrank
                 transGroup.Start();
                 try
                 {
-                    if (generateFamilyContent(trans, trafoName))
+                    if (generateFamilyContent(transformer, trafoName))
                     {
                         transGroup.Commit();
                         success = true;
@@ -68,7 +68,7 @@ namespace Schaltschrank
             }
             return success;
         }
-        public bool importWB(IfcBuildingElementProxy wallBox)
+        public bool importWallBox(IfcBuildingElementProxy wallBox)
         {
             if(wallBox == null)
             {
@@ -123,14 +123,14 @@ namespace Schaltschrank
             }
             return success;
         }
-        public bool generateFamilyContent(IfcTransformer trans, string trafoName)
+        public bool generateFamilyContent(IfcTransformer transformer, string trafoName)
         {
-            bool success = generateMainElements(trans, trafoName);
+            bool success = generateMainElements(transformer, trafoName);
             if (success)
             {
-                generateProvisionsForVoid(trans);
-                generatePorts(trans);
-                importProperties(trans);
+                generateProvisionsForVoid(transformer);
+                generatePorts(transformer);
+                importProperties(transformer);
             }
             return success;
         }
@@ -158,14 +158,14 @@ namespace Schaltschrank
                 importProperties(board); }
         }
 
-        public bool generateMainElements(IfcTransformer trans, string trafoName)
+        public bool generateMainElements(IfcTransformer transformer, string trafoName)
         {
             bool success = false;
 
-            success = generateTransformer(trans);
+            success = generateTransformer(transformer);
 
-            Transform inverseParentPlacement = m_ifcUtils.getGlobalPlacement(trans.getObjectPlacement()).Inverse;
-            SET subAggrs = trans.getIsDecomposedBy_Inverse();
+            Transform inverseParentPlacement = m_ifcUtils.getGlobalPlacement(transformer.getObjectPlacement()).Inverse;
+            SET subAggrs = transformer.getIsDecomposedBy_Inverse();
             if(subAggrs != null)
             {
                 for(int i = 0; i < subAggrs.size(); i++)
@@ -198,12 +198,12 @@ namespace Schaltschrank
             return generateWallBox(wallBox);
         }
 
-        public bool generateTransformer(IfcTransformer trans)
+        public bool generateTransformer(IfcTransformer transformer)
         {
             bool success = false;
             Transform relativePlacement = Transform.Identity;
 
-            string transName = trans.getName().ToString();
+            string transformerName = transformer.getName().ToString();
             ModelTextType pMTT = new FilteredElementCollector(m_doc).OfClass(typeof(ModelTextType)).First() as ModelTextType;
 
             using (TransactionGroup transGroup = new TransactionGroup(m_doc))
@@ -213,11 +213,11 @@ namespace Schaltschrank
                 {
                     Autodesk.Revit.DB.XYZ pos = null;
                     Autodesk.Revit.DB.SketchPlane sp = null;
-                    if (generateRevitGeometry(trans.getRepresentation(), relativePlacement, out pos, out sp))
+                    if (generateRevitGeometry(transformer.getRepresentation(), relativePlacement, out pos, out sp))
                     {
                         if (sp != null && pos != null)
                         {
-                            generateLabel(transName, pos, pMTT, sp);
+                            generateLabel(transformerName, pos, pMTT, sp);
                         }
                         transGroup.Commit();
                         success = true;
@@ -304,17 +304,17 @@ namespace Schaltschrank
                     }
                     else if (subSubAggrs.get(j) is IfcElectricDistributionBoard)
                     {
-                        IfcElectricDistributionBoard buildingElemPart = subSubAggrs.get(j) as IfcElectricDistributionBoard;
-                        if (buildingElemPart != null)
+                        IfcElectricDistributionBoard nestedBoard = subSubAggrs.get(j) as IfcElectricDistributionBoard;
+                        if (nestedBoard != null)
                         {
                             if (importAsGroup(board as IfcElement))
                             {
                                 FieldImporter fieldImporter = new FieldImporter(m_mainDoc);
-                                fieldImporter.init(m_context, parentDoc, buildingElemPart as IfcElement, boardName);
-                                Transform trans = m_ifcUtils.getGlobalPlacement(buildingElemPart.getObjectPlacement());
+                                fieldImporter.init(m_context, parentDoc, nestedBoard as IfcElement, boardName);
+                                Transform trans = m_ifcUtils.getGlobalPlacement(nestedBoard.getObjectPlacement());
                                 if (fieldImporter.generateField(trans.Inverse, ports, labelLevelCount > 0))
                                 {
-                                    generateFields(fieldImporter.getDoc(), buildingElemPart, fieldImporter.getName(), labelLevelCount - 1);
+                                    generateFields(fieldImporter.getDoc(), nestedBoard, fieldImporter.getName(), labelLevelCount - 1);
                                     if(fieldImporter.finishAndPlace(inverseParentPlacement * trans))
                                     {
                                         ids.Add(fieldImporter.getId());
@@ -323,11 +323,11 @@ namespace Schaltschrank
                             }
                             else { 
                                 FieldImporter fieldImporter = new FieldImporter(m_mainDoc);
-                                fieldImporter.init(m_context, parentDoc, buildingElemPart as IfcElement, boardName);
-                                Transform trans = m_ifcUtils.getGlobalPlacement(buildingElemPart.getObjectPlacement());
+                                fieldImporter.init(m_context, parentDoc, nestedBoard as IfcElement, boardName);
+                                Transform trans = m_ifcUtils.getGlobalPlacement(nestedBoard.getObjectPlacement());
                                 if (fieldImporter.generateField(trans.Inverse, ports, labelLevelCount > 0))
                                 {
-                                    generateFields(fieldImporter.getDoc(), buildingElemPart, fieldImporter.getName(), labelLevelCount - 1);
+                                    generateFields(fieldImporter.getDoc(), nestedBoard, fieldImporter.getName(), labelLevelCount - 1);
                                     fieldImporter.finishAndPlace(inverseParentPlacement * trans); }
                             }
                         }
@@ -395,8 +395,8 @@ namespace Schaltschrank
                                             ts.Start("create profile");
                                             try
                                             {
-                                                Plane plWorkl = m_revitUtils.createPlaneByNormalAndOrigin(XYZ.BasisZ, labelPos);
-                                                labelPlane = SketchPlane.Create(m_doc, plWorkl);
+                                                Plane plane = m_revitUtils.createPlaneByNormalAndOrigin(XYZ.BasisZ, labelPos);
+                                                labelPlane = SketchPlane.Create(m_doc, plane);
                                                 ts.Commit();
                                             }
                                             catch (Exception ex)
@@ -529,11 +529,11 @@ namespace Schaltschrank
             return success;
         }
 
-        public bool generatePorts(IfcTransformer trans)
+        public bool generatePorts(IfcTransformer transformer)
         {
-            Transform inverseParentPlacement = m_ifcUtils.getGlobalPlacement(trans.getObjectPlacement()).Inverse;
-            SET hasPorts = trans.getHasPorts_Inverse();
-            SET subAggrs = trans.getIsDecomposedBy_Inverse();
+            Transform inverseParentPlacement = m_ifcUtils.getGlobalPlacement(transformer.getObjectPlacement()).Inverse;
+            SET hasPorts = transformer.getHasPorts_Inverse();
+            SET subAggrs = transformer.getIsDecomposedBy_Inverse();
 
             return generatePortsCore(hasPorts, subAggrs, inverseParentPlacement);
         }
@@ -678,7 +678,7 @@ namespace Schaltschrank
         {
             bool success = false;
             Transform relativePlacement = inverseParentPlacement * m_ifcUtils.getGlobalPlacement(port.getObjectPlacement());
-            XYZ vv = relativePlacement.OfVector(XYZ.BasisZ);
+            XYZ portDirection = relativePlacement.OfVector(XYZ.BasisZ);
 
             string portName = port.getName().ToString();
 
@@ -696,7 +696,7 @@ namespace Schaltschrank
                             Dictionary<Element, ShapeProperties> elementList = m_shapeImporter.generateBody(isr, relativePlacement, null);
                             if (elementList.Count == 1)
                             {
-                                PlanarFace connectorFace = m_revitUtils.GetPlanarFaceByNormal(elementList.Keys.ElementAt(0), vv);
+                                PlanarFace connectorFace = m_revitUtils.GetPlanarFaceByNormal(elementList.Keys.ElementAt(0), portDirection);
 
                                 double voltage, current;
                                 getElectricalProperties(port, out voltage, out current);
@@ -718,59 +718,59 @@ namespace Schaltschrank
             return ids;
         }
 
-        private bool importProperties(IfcTransformer trans)
+        private bool importProperties(IfcTransformer transformer)
         {
             // get properties
-            var dictTypeInfo = m_ifcUtils.getStringProperties("Pset_ManufacturerTypeInformation", trans as IfcObject);
+            var dictTypeInfo = m_ifcUtils.getStringProperties("Pset_ManufacturerTypeInformation", transformer as IfcObject);
             
-            var dictProductProperties = m_ifcUtils.getStringProperties("Pset_TransformerTypeCommon", trans as IfcObject);
-            var dictTrafoProperties = m_ifcUtils.getStringProperties("FITFORMER_ECO2", trans as IfcObject);
+            var dictProductProperties = m_ifcUtils.getStringProperties("Pset_TransformerTypeCommon", transformer as IfcObject);
+            var dictTrafoProperties = m_ifcUtils.getStringProperties("FITFORMER_ECO2", transformer as IfcObject);
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("FITFORMER", trans as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("FITFORMER", transformer as IfcObject);
             }
             if(dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_BASIC_ECO", trans as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_BASIC_ECO", transformer as IfcObject);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_BASIC_ECO2", trans as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_BASIC_ECO2", transformer as IfcObject);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_ECO", trans as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_ECO", transformer as IfcObject);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_ECO2", trans as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_ECO2", transformer as IfcObject);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_BASIC", trans as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_BASIC", transformer as IfcObject);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_CONVERTER", trans as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_CONVERTER", transformer as IfcObject);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL", trans as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL", transformer as IfcObject);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("TRAFO", trans as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("TRAFO", transformer as IfcObject);
             }
 
             return m_revitUtils.importPropertiesCore(m_doc, dictTypeInfo, dictProductProperties, dictTrafoProperties);
         }
 
-        private bool importProperties(IfcBuildingElementProxy board)
+        private bool importProperties(IfcBuildingElementProxy wallBox)
         {
             // get properties
-            var dictTypeInfo = m_ifcUtils.getStringProperties("Pset_ManufacturerTypeInformation", board as IfcObject);
-            var dictProductProperties = m_ifcUtils.getStringProperties("Product Properties", board as IfcObject);
-            var dictBoardProperties = m_ifcUtils.getStringProperties("Electric Distribution Board Properties", board as IfcObject);
+            var dictTypeInfo = m_ifcUtils.getStringProperties("Pset_ManufacturerTypeInformation", wallBox as IfcObject);
+            var dictProductProperties = m_ifcUtils.getStringProperties("Product Properties", wallBox as IfcObject);
+            var dictBoardProperties = m_ifcUtils.getStringProperties("Electric Distribution Board Properties", wallBox as IfcObject);
 
             return m_revitUtils.importPropertiesCore(m_doc, dictTypeInfo, dictProductProperties, dictBoardProperties);
         }

@@ -64,7 +64,7 @@ namespace Schaltschrank {
 
 			m_fieldName = boardName + " " + partName;
 			int increment = 0;
-			while(m_context.Set.Contains(m_fieldName)) {
+			while(m_context.FieldNames.Contains(m_fieldName)) {
 				increment++;
 				m_fieldName = string.Format(boardName + " " + partName + " {0:D}", increment);
 			}
@@ -76,13 +76,13 @@ namespace Schaltschrank {
 					boardPrefix = string.Format(boardName + " {0:D}", boardIncrement);
 					m_fieldName = boardPrefix + " " + partName;
 					increment = 0;
-					while(m_context.Set.Contains(m_fieldName)) {
+					while(m_context.FieldNames.Contains(m_fieldName)) {
 						increment++;
 						m_fieldName = string.Format(boardPrefix + " " + partName + " {0:D}", increment);
 					}
 				}
 			}
-			m_context.Set.Add(m_fieldName);
+			m_context.FieldNames.Add(m_fieldName);
 			return true;
 		}
 
@@ -116,7 +116,7 @@ namespace Schaltschrank {
 			Transform part_pt = inverseParentPlacement * partPlacement;
 			Transform pt = partPlacement.Inverse;
 
-			string debugName = m_part.getName().ToString();
+			string partName = m_part.getName().ToString();
 
 			ModelTextType pMTT = new FilteredElementCollector(m_doc).OfClass(typeof(ModelTextType)).First() as ModelTextType;
 
@@ -133,7 +133,7 @@ namespace Schaltschrank {
 
 						// labels
 						if(createLabel && labelPlane != null && center_pt != null) {
-							generateLabel(debugName, center_pt, pMTT, labelPlane);
+							generateLabel(partName, center_pt, pMTT, labelPlane);
 						}
 
 						// properties

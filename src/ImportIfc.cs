@@ -116,7 +116,7 @@ namespace Schaltschrank
 
             List<IfcElectricDistributionBoard> familyInstanceBoards = new List<IfcElectricDistributionBoard>();
             List<IfcElectricDistributionBoard> groupBoards = new List<IfcElectricDistributionBoard>();
-            java.lang.Class distBoardClassTemplate;
+            java.lang.Class elementClass;
 
             while (distBoardInstances.hasNext())
             {
@@ -153,22 +153,22 @@ namespace Schaltschrank
                 }
             }
 
-            distBoardClassTemplate = (java.lang.Class)typeof(IfcTransformer);
-            java.util.Iterator IfcTransformerInstances = m_context.Model.getCollection(distBoardClassTemplate).iterator();
+            elementClass = (java.lang.Class)typeof(IfcTransformer);
+            java.util.Iterator IfcTransformerInstances = m_context.Model.getCollection(elementClass).iterator();
 
             while (IfcTransformerInstances.hasNext())
             {
-                IfcTransformer transform = IfcTransformerInstances.next() as IfcTransformer;
-                if (transform != null)
+                IfcTransformer transformer = IfcTransformerInstances.next() as IfcTransformer;
+                if (transformer != null)
                 {
-                    if (importTransformer(transform)!=null)
+                    if (importTransformer(transformer)!=null)
                     {
                         success = true;
                     }
                 }
             }
-            distBoardClassTemplate = (java.lang.Class)typeof(IfcBuildingElementProxy);
-            java.util.Iterator IfcBuildingElementProxyInstances = m_context.Model.getCollection(distBoardClassTemplate).iterator();
+            elementClass = (java.lang.Class)typeof(IfcBuildingElementProxy);
+            java.util.Iterator IfcBuildingElementProxyInstances = m_context.Model.getCollection(elementClass).iterator();
 
             while (IfcBuildingElementProxyInstances.hasNext())
             {
@@ -277,7 +277,7 @@ namespace Schaltschrank
             return (familyInstance != null);
         }
 
-        public FamilyInstance importTransformer(IfcTransformer transform)
+        public FamilyInstance importTransformer(IfcTransformer transformer)
         {
             FamilyInstance familyInstance = null;
 
@@ -288,17 +288,17 @@ namespace Schaltschrank
             m_revitUtils.setFamilyCategory(tmpFamilyDoc, BuiltInCategory.OST_ElectricalEquipment);
             if (tmpFamilyDoc != null)
             {
-                string familyName = createSafeName(transform.getName().getDecodedValue(), "Trafo");
+                string familyName = createSafeName(transformer.getName().getDecodedValue(), "Trafo");
                 ElementImporter elementImporter = new ElementImporter(m_context, tmpFamilyDoc, m_mainDoc);
 
-                if (elementImporter.importTrans(transform, familyName))
+                if (elementImporter.importTransformer(transformer, familyName))
                 {
                     Family family = tmpFamilyDoc.LoadFamily(m_mainDoc);
                     tmpFamilyDoc.Close(false);
 
                     ElementId elId = family.GetFamilySymbolIds().First();
                     FamilySymbol symbol = m_mainDoc.GetElement(elId) as FamilySymbol;
-                    Transform trans = m_ifcUtils.getGlobalPlacement(transform.getObjectPlacement());
+                    Transform trans = m_ifcUtils.getGlobalPlacement(transformer.getObjectPlacement());
 
                     bool alreadyExisting;
                     m_revitUtils.placeNewFamilyInstance(symbol, familyName, trans, out familyInstance, out alreadyExisting);
@@ -328,7 +328,7 @@ namespace Schaltschrank
             {
                 ElementImporter elementImporter = new ElementImporter(m_context, tmpFamilyDoc, m_mainDoc);
 
-                if (elementImporter.importWB(wallBox))
+                if (elementImporter.importWallBox(wallBox))
                 {
                     Family family = tmpFamilyDoc.LoadFamily(m_mainDoc);
                     tmpFamilyDoc.Close(false);

@@ -14,6 +14,6 @@ namespace Schaltschrank
         public com.apstex.ifctoolbox.ifcmodel.IfcModel Model { get; set; }
 
         public double lenghtUnitConversionFactor { get; set; }
-        public HashSet<string> Set { get; set; } = new HashSet<string>();
+        public HashSet<string> FieldNames { get; set; } = new HashSet<string>();
     }
 }

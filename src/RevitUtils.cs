@@ -646,19 +646,19 @@ namespace Schaltschrank
                         if (manufacturerProperties.ContainsKey("Manufacturer"))
                         {
                             string manufacturer = manufacturerProperties["Manufacturer"];
-                            FamilyParameter produktNormFamilyParameter = familyDocument.FamilyManager.get_Parameter(BuiltInParameter.ALL_MODEL_MANUFACTURER);
-                            if (produktNormFamilyParameter != null)
+                            FamilyParameter familyParameter = familyDocument.FamilyManager.get_Parameter(BuiltInParameter.ALL_MODEL_MANUFACTURER);
+                            if (familyParameter != null)
                             {
-                                familyDocument.FamilyManager.Set(produktNormFamilyParameter, manufacturer);
+                                familyDocument.FamilyManager.Set(familyParameter, manufacturer);
                             }
                         }
                         if (manufacturerProperties.ContainsKey("ModelLabel"))
                         {
                             string modelLabel = manufacturerProperties["ModelLabel"];
-                            FamilyParameter produktNormFamilyParameter = familyDocument.FamilyManager.get_Parameter(BuiltInParameter.ALL_MODEL_MODEL);
-                            if (produktNormFamilyParameter != null)
+                            FamilyParameter familyParameter = familyDocument.FamilyManager.get_Parameter(BuiltInParameter.ALL_MODEL_MODEL);
+                            if (familyParameter != null)
                             {
-                                familyDocument.FamilyManager.Set(produktNormFamilyParameter, modelLabel);
+                                familyDocument.FamilyManager.Set(familyParameter, modelLabel);
                             }
                         }
                         modified = true;
@@ -669,14 +669,14 @@ namespace Schaltschrank
                         foreach (KeyValuePair<string, string> param in productProperties)
                         {
                             string paramName = createRevitLegalParameterName(param.Key);
-                            FamilyParameter produktNormFamilyParameter = familyDocument.FamilyManager.get_Parameter(paramName);
-                            if (produktNormFamilyParameter == null)
+                            FamilyParameter familyParameter = familyDocument.FamilyManager.get_Parameter(paramName);
+                            if (familyParameter == null)
                             {
-                                produktNormFamilyParameter = familyDocument.FamilyManager.AddParameter(paramName, getParameterGroup(GroupTypeId.IdentityData), getParameterType(RevitUtilsParameterType.Text), false);
+                                familyParameter = familyDocument.FamilyManager.AddParameter(paramName, getParameterGroup(GroupTypeId.IdentityData), getParameterType(RevitUtilsParameterType.Text), false);
                             }
-                            if (produktNormFamilyParameter != null)
+                            if (familyParameter != null)
                             {
-                                familyDocument.FamilyManager.Set(produktNormFamilyParameter, param.Value);
+                                familyDocument.FamilyManager.Set(familyParameter, param.Value);
                             }
                         }
                         modified = true;
@@ -691,14 +691,14 @@ namespace Schaltschrank
                             if (param.Key == ORDER_NUMBER_BUSBAR_HEAD_CONNECTION_NAME)
                                 paramName = ORDER_NUMBER_BUSBAR_HEAD_CONNECTION_NAME;
 
-                            FamilyParameter produktNormFamilyParameter = familyDocument.FamilyManager.get_Parameter(paramName);
-                            if (produktNormFamilyParameter == null)
+                            FamilyParameter familyParameter = familyDocument.FamilyManager.get_Parameter(paramName);
+                            if (familyParameter == null)
                             {
-                                produktNormFamilyParameter = familyDocument.FamilyManager.AddParameter(paramName, getParameterGroup(GroupTypeId.Electrical), getParameterType(RevitUtilsParameterType.Text), false);
+                                familyParameter = familyDocument.FamilyManager.AddParameter(paramName, getParameterGroup(GroupTypeId.Electrical), getParameterType(RevitUtilsParameterType.Text), false);
                             }
-                            if (produktNormFamilyParameter != null)
+                            if (familyParameter != null)
                             {
-                                familyDocument.FamilyManager.Set(produktNormFamilyParameter, param.Value);
+                                familyDocument.FamilyManager.Set(familyParameter, param.Value);
                             }
                         }
                     }
@@ -990,8 +990,8 @@ namespace Schaltschrank
         /// </summary>
         public static bool parallel(XYZ vec1, XYZ vec2)
         {
-            var cos = vec1.Normalize().CrossProduct(vec2.Normalize());
-            return cos.GetLength() < AngleEpsilon;
+            var cross = vec1.Normalize().CrossProduct(vec2.Normalize());
+            return cross.GetLength() < AngleEpsilon;
         }
 
         /// <summary>
@@ -999,8 +999,8 @@ namespace Schaltschrank
         /// </summary>
         public static bool sameDirection(XYZ vec1, XYZ vec2)
         {
-            var cos = vec1.Normalize() - vec2.Normalize();
-            return cos.GetLength() < AngleEpsilon;
+            var difference = vec1.Normalize() - vec2.Normalize();
+            return difference.GetLength() < AngleEpsilon;
         }
 
         public static void transformInstance(FamilyInstance familyInstance, Transform transform)

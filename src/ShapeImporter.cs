@@ -300,17 +300,17 @@ namespace Schaltschrank
                 }
             }
             else if (profileDef is IfcArbitraryProfileDefWithVoids) {
-                IfcArbitraryProfileDefWithVoids flangedProfileDef =
+                IfcArbitraryProfileDefWithVoids profileWithVoids =
                     profileDef as IfcArbitraryProfileDefWithVoids;
-                if (flangedProfileDef != null) {
+                if (profileWithVoids != null) {
                     IfcCurve outer =
-                        flangedProfileDef.getOuterCurve();
+                        profileWithVoids.getOuterCurve();
 
                     bool polylineOnly = false;
                     if (outer is IfcIndexedPolyCurve
                         || outer is IfcPolyline) {
                         polylineOnly = true;
-                        foreach (IfcCurve curve in flangedProfileDef.getInnerCurves()) {
+                        foreach (IfcCurve curve in profileWithVoids.getInnerCurves()) {
                             if (!(curve is IfcIndexedPolyCurve)
                                 && !(curve is IfcPolyline)) {
                                 polylineOnly = false;
@@ -332,7 +332,7 @@ namespace Schaltschrank
                                 profile = new CurveArrArray();
                                 profile.Append(outerLoop);
 
-                                foreach (IfcCurve curve in flangedProfileDef.getInnerCurves()) {
+                                foreach (IfcCurve curve in profileWithVoids.getInnerCurves()) {
                                     IfcIndexedPolyCurve inPoly =
                                         curve as IfcIndexedPolyCurve;
                                     IfcPolyline inPolyline = curve as IfcPolyline;
@@ -401,10 +401,10 @@ namespace Schaltschrank
                                     if (curve is IfcLine) {
                                         IfcLine line = curve as IfcLine;
                                         if (line != null) {
-                                            List<XYZ> corridor = new List<XYZ>();
+                                            List<XYZ> linePoints = new List<XYZ>();
 
                                             XYZ pnt = m_ifcUtils.getPoint(line.getPnt());
-                                            corridor.Add(pnt);
+                                            linePoints.Add(pnt);
                                             double magnitude =
                                                 m_ifcUtils.getLengthMeasureValue(line.getDir().getMagnitude());
                                             LIST ratios = line.getDir().getOrientation().getDirectionRatios();
@@ -415,11 +415,11 @@ namespace Schaltschrank
                                                     Convert.ToDouble(ratios.get(1)),
                                                     0.0
                                                 );
-                                                corridor.Add(
+                                                linePoints.Add(
                                                     pnt + magnitude *
                                                     direction.Normalize()
                                                 );
-                                                outerPointsList.Add(corridor);
+                                                outerPointsList.Add(linePoints);
                                             }
                                             else if (ratios.size() == 3) {
                                                 XYZ direction = new XYZ(
@@ -427,11 +427,11 @@ namespace Schaltschrank
                                                     Convert.ToDouble(ratios.get(1)),
                                                     Convert.ToDouble(ratios.get(2))
                                                 );
-                                                corridor.Add(
+                                                linePoints.Add(
                                                     pnt + magnitude *
                                                     direction.Normalize()
                                                 );
-                                                outerPointsList.Add(corridor);
+                                                outerPointsList.Add(linePoints);
                                             }
                                         }
                                     }
@@ -483,7 +483,7 @@ namespace Schaltschrank
                             }
                         }
 
-                        foreach (IfcCurve curve in flangedProfileDef.getInnerCurves()) {
+                        foreach (IfcCurve curve in profileWithVoids.getInnerCurves()) {
                             if (curve is IfcPolyline) {
                                 IfcPolyline poly = curve as IfcPolyline;
                                 if (poly != null) {
@@ -522,10 +522,10 @@ namespace Schaltschrank
                                         if (comp_curve is IfcLine) {
                                             IfcLine line = comp_curve as IfcLine;
                                             if (line != null) {
-                                                List<XYZ> corridor = new List<XYZ>();
+                                                List<XYZ> linePoints = new List<XYZ>();
 
                                                 XYZ pnt = m_ifcUtils.getPoint(line.getPnt());
-                                                corridor.Add(pnt);
+                                                linePoints.Add(pnt);
                                                 double magnitude =
                                                     m_ifcUtils.getLengthMeasureValue(line.getDir().getMagnitude());
                                                 LIST ratios = line.getDir().getOrientation().getDirectionRatios();
@@ -536,11 +536,11 @@ namespace Schaltschrank
                                                         Convert.ToDouble(ratios.get(1)),
                                                         0.0
                                                     );
-                                                    corridor.Add(
+                                                    linePoints.Add(
                                                         pnt + magnitude *
                                                         direction.Normalize()
                                                     );
-                                                    innerPointsList.Add(corridor);
+                                                    innerPointsList.Add(linePoints);
                                                 }
                                                 else if (ratios.size() == 3) {
                                                     XYZ direction = new XYZ(
@@ -548,11 +548,11 @@ namespace Schaltschrank
                                                         Convert.ToDouble(ratios.get(1)),
                                                         Convert.ToDouble(ratios.get(2))
                                                     );
-                                                    corridor.Add(
+                                                    linePoints.Add(
                                                         pnt + magnitude *
                                                         direction.Normalize()
                                                     );
-                                                    innerPointsList.Add(corridor);
+                                                    innerPointsList.Add(linePoints);
                                                 }
                                             }
                                         }
@@ -966,7 +966,7 @@ namespace Schaltschrank
             try {
                 CurveArray outerCurves = new CurveArray();
 
-                List<Curve> points = new List<Curve>();
+                List<Curve> outerSegments = new List<Curve>();
                 foreach (Tuple<Transform, double, List<XYZ>, bool> outerCircle_segement in outerCircles) {
                     Transform localTrafo = outerCircle_segement.Item1;
                     double localRadius = outerCircle_segement.Item2;
@@ -1006,11 +1006,11 @@ namespace Schaltschrank
                         XYZ mid = (start + end) / 2.0;
                         if ((eAngle - sAngle + 2 * Math.PI) % (2 * Math.PI) < Math.PI == senseAgreement) {
                             XYZ inter = localPlane2.Origin + localRadius * (mid - localPlane2.Origin).Normalize();
-                            points.Add(Arc.Create(start, end, inter));
+                            outerSegments.Add(Arc.Create(start, end, inter));
                         }
                         else {
                             XYZ inter = localPlane2.Origin - localRadius * (mid - localPlane2.Origin).Normalize();
-                            points.Add(Arc.Create(start, end, inter));
+                            outerSegments.Add(Arc.Create(start, end, inter));
                         }
                     }
                     else {
@@ -1043,26 +1043,26 @@ namespace Schaltschrank
                             end = m_revitUtils.Project(localPlane, end);
 
                             if (!start.IsAlmostEqualTo(end)) {
-                                points.Add(Line.CreateBound(start, end));
+                                outerSegments.Add(Line.CreateBound(start, end));
                             }
                         }
                     }
 
-                    if (points.Count() != 0) {
-                        Curve current = points[0];
+                    if (outerSegments.Count() != 0) {
+                        Curve current = outerSegments[0];
                         outerCurves.Append(current);
-                        points.Remove(current);
+                        outerSegments.Remove(current);
 
-                        for (int loops = points.Count(), i = 0; i <= loops; i++) {
-                            foreach (Curve nextline in points) {
+                        for (int loops = outerSegments.Count(), i = 0; i <= loops; i++) {
+                            foreach (Curve nextline in outerSegments) {
                                 if (current.GetEndPoint(1).IsAlmostEqualTo(nextline.GetEndPoint(0))) {
-                                    points.Remove(nextline);
+                                    outerSegments.Remove(nextline);
                                     current = nextline;
                                     outerCurves.Append(current);
                                     break;
                                 }
                                 else if (current.GetEndPoint(1).IsAlmostEqualTo(nextline.GetEndPoint(1))) {
-                                    points.Remove(nextline);
+                                    outerSegments.Remove(nextline);
                                     current = nextline.CreateReversed();
                                     outerCurves.Append(current);
                                     break;
@@ -1078,7 +1078,7 @@ namespace Schaltschrank
                 }
 
                 // for each segment or circle, build inner Curvearrays that result in holes
-                List<Curve> innerpoints = new List<Curve>();
+                List<Curve> innerSegments = new List<Curve>();
                 foreach (Tuple<Transform, double, List<XYZ>, bool> innerCircle_segment in innerCircles) {
 
                     Transform localTrafo = innerCircle_segment.Item1;
@@ -1120,11 +1120,11 @@ namespace Schaltschrank
                         XYZ mid = (start + end) / 2.0;
                         if ((eAngle - sAngle + 2 * Math.PI) % (2 * Math.PI) < Math.PI == senseAgreement) {
                             XYZ inter = localPlane3.Origin + localRadius * (mid - localPlane3.Origin).Normalize();
-                            innerpoints.Add(Arc.Create(start, end, inter));
+                            innerSegments.Add(Arc.Create(start, end, inter));
                         }
                         else {
                             XYZ inter = localPlane3.Origin - localRadius * (mid - localPlane3.Origin).Normalize();
-                            innerpoints.Add(Arc.Create(start, end, inter));
+                            innerSegments.Add(Arc.Create(start, end, inter));
                         }
                     }
                     else {
@@ -1156,29 +1156,29 @@ namespace Schaltschrank
                         end = m_revitUtils.Project(localPlane, end);
 
                         if (!start.IsAlmostEqualTo(end)) {
-                            innerpoints.Add(Line.CreateBound(start, end));
+                            innerSegments.Add(Line.CreateBound(start, end));
                         }
                     }
                 }
-                if (innerpoints.Count() != 0) {
+                if (innerSegments.Count() != 0) {
 
-                    for (int overAll = innerpoints.Count() + 1; innerpoints.Count() != 0 && overAll != 0; overAll--) {
-                        Curve current = innerpoints[0];
-                        innerpoints.Remove(current);
+                    for (int overAll = innerSegments.Count() + 1; innerSegments.Count() != 0 && overAll != 0; overAll--) {
+                        Curve current = innerSegments[0];
+                        innerSegments.Remove(current);
 
                         CurveArray holeCurves = new CurveArray();
                         holeCurves.Append(current);
 
-                        for (int loops = innerpoints.Count(), i = 0; i <= loops; i++) {
-                            foreach (Curve nextline in innerpoints) {
+                        for (int loops = innerSegments.Count(), i = 0; i <= loops; i++) {
+                            foreach (Curve nextline in innerSegments) {
                                 if (current.GetEndPoint(1).IsAlmostEqualTo(nextline.GetEndPoint(0))) {
-                                    innerpoints.Remove(nextline);
+                                    innerSegments.Remove(nextline);
                                     current = nextline;
                                     holeCurves.Append(current);
                                     break;
                                 }
                                 else if (current.GetEndPoint(1).IsAlmostEqualTo(nextline.GetEndPoint(1))) {
-                                    innerpoints.Remove(nextline);
+                                    innerSegments.Remove(nextline);
                                     current = nextline.CreateReversed();
                                     holeCurves.Append(current);
                                     break;
@@ -1195,8 +1195,8 @@ namespace Schaltschrank
 
                 profile = curvesList;
             }
-            catch (Exception loop) {
-                throw loop;
+            catch (Exception ex) {
+                throw ex;
             }
 
             return profile;
@@ -1238,8 +1238,8 @@ namespace Schaltschrank
 
                 profile = curvesList;
             }
-            catch (Exception loop) {
-                throw loop;
+            catch (Exception ex) {
+                throw ex;
             }
 
             return profile;
@@ -1300,8 +1300,8 @@ namespace Schaltschrank
 
                 profile = curvesList;
             }
-            catch (Exception loop) {
-                throw loop;
+            catch (Exception ex) {
+                throw ex;
             }
 
             return profile;
@@ -1356,8 +1356,8 @@ namespace Schaltschrank
                 }
                 profile = curvesList;
             }
-            catch (Exception loop) {
-                throw loop;
+            catch (Exception ex) {
+                throw ex;
             }
 
             return profile;
@@ -1397,8 +1397,8 @@ namespace Schaltschrank
                     return null;
                 }
             }
-            catch (Exception loop) {
-                throw loop;
+            catch (Exception ex) {
+                throw ex;
             }
 
             return outline;
@@ -1434,8 +1434,8 @@ namespace Schaltschrank
                     }
                 }
             }
-            catch (Exception loop) {
-                throw loop;
+            catch (Exception ex) {
+                throw ex;
             }
 
             return outline;
@@ -1459,22 +1459,22 @@ namespace Schaltschrank
 
                 XYZ transformedStart =
                     transformedProfilePoint(startPoint, transform, geomPlane);
-                XYZ transformedEnd =
+                XYZ transformedMid =
                     transformedProfilePoint(midPoint, transform, geomPlane);
-                XYZ transformedCenter =
+                XYZ transformedEnd =
                     transformedProfilePoint(endPoint, transform, geomPlane);
 
-                if (!transformedStart.IsAlmostEqualTo(transformedCenter)
-                    && !transformedStart.IsAlmostEqualTo(transformedEnd)
-                    && !transformedCenter.IsAlmostEqualTo(transformedEnd)) {
+                if (!transformedStart.IsAlmostEqualTo(transformedEnd)
+                    && !transformedStart.IsAlmostEqualTo(transformedMid)
+                    && !transformedEnd.IsAlmostEqualTo(transformedMid)) {
                     curve = Arc.Create(
                             transformedStart,
-                            transformedCenter,
-                            transformedEnd);
+                            transformedEnd,
+                            transformedMid);
                 }
             }
-            catch (Exception loop) {
-                throw loop;
+            catch (Exception ex) {
+                throw ex;
             }
 
             return curve;
@@ -1503,72 +1503,72 @@ namespace Schaltschrank
 
                 CurveArrArray curvesList = new CurveArrArray();
 
-                CurveArray innerCurves = new CurveArray();
                 CurveArray outerCurves = new CurveArray();
+                CurveArray innerCurves = new CurveArray();
 
-                XYZ nISd = new XYZ(-x * 0.5, -y * 0.5, 0);
-                XYZ nISn = new XYZ(x * 0.5, -y * 0.5, 0);
-                XYZ nINn = new XYZ(x * 0.5, y * 0.5, 0);
-                XYZ nIN = new XYZ(-x * 0.5, y * 0.5, 0);
+                XYZ bottomLeft = new XYZ(-x * 0.5, -y * 0.5, 0);
+                XYZ bottomRight = new XYZ(x * 0.5, -y * 0.5, 0);
+                XYZ topRight = new XYZ(x * 0.5, y * 0.5, 0);
+                XYZ topLeft = new XYZ(-x * 0.5, y * 0.5, 0);
 
-                if (nISd.IsAlmostEqualTo(nISn)
-                    || nISn.IsAlmostEqualTo(nINn)
-                    || nINn.IsAlmostEqualTo(nIN)
-                    || nIN.IsAlmostEqualTo(nISd)) {
+                if (bottomLeft.IsAlmostEqualTo(bottomRight)
+                    || bottomRight.IsAlmostEqualTo(topRight)
+                    || topRight.IsAlmostEqualTo(topLeft)
+                    || topLeft.IsAlmostEqualTo(bottomLeft)) {
                     return null;
                 }
 
-                nISd = transform.OfPoint(nISd);
-                nISd = m_revitUtils.Project(geomPlane, nISd);
-                nISn = transform.OfPoint(nISn);
-                nISn = m_revitUtils.Project(geomPlane, nISn);
-                nINn = transform.OfPoint(nINn);
-                nINn = m_revitUtils.Project(geomPlane, nINn);
-                nIN = transform.OfPoint(nIN);
-                nIN = m_revitUtils.Project(geomPlane, nIN);
+                bottomLeft = transform.OfPoint(bottomLeft);
+                bottomLeft = m_revitUtils.Project(geomPlane, bottomLeft);
+                bottomRight = transform.OfPoint(bottomRight);
+                bottomRight = m_revitUtils.Project(geomPlane, bottomRight);
+                topRight = transform.OfPoint(topRight);
+                topRight = m_revitUtils.Project(geomPlane, topRight);
+                topLeft = transform.OfPoint(topLeft);
+                topLeft = m_revitUtils.Project(geomPlane, topLeft);
 
-                innerCurves.Append(Line.CreateBound(nISd, nISn));
-                innerCurves.Append(Line.CreateBound(nISn, nINn));
-                innerCurves.Append(Line.CreateBound(nINn, nIN));
-                innerCurves.Append(Line.CreateBound(nIN, nISd));
+                outerCurves.Append(Line.CreateBound(bottomLeft, bottomRight));
+                outerCurves.Append(Line.CreateBound(bottomRight, topRight));
+                outerCurves.Append(Line.CreateBound(topRight, topLeft));
+                outerCurves.Append(Line.CreateBound(topLeft, bottomLeft));
 
-                curvesList.Append(innerCurves);
+                curvesList.Append(outerCurves);
 
                 x -= 2 * thickness;
                 y -= 2 * thickness;
 
-                nISd = new XYZ(-x * 0.5, -y * 0.5, 0);
-                nISn = new XYZ(x * 0.5, -y * 0.5, 0);
-                nINn = new XYZ(x * 0.5, y * 0.5, 0);
-                nIN = new XYZ(-x * 0.5, y * 0.5, 0);
+                bottomLeft = new XYZ(-x * 0.5, -y * 0.5, 0);
+                bottomRight = new XYZ(x * 0.5, -y * 0.5, 0);
+                topRight = new XYZ(x * 0.5, y * 0.5, 0);
+                topLeft = new XYZ(-x * 0.5, y * 0.5, 0);
 
-                if (nISd.IsAlmostEqualTo(nISn)
-                    || nISn.IsAlmostEqualTo(nINn)
-                    || nINn.IsAlmostEqualTo(nIN)
-                    || nIN.IsAlmostEqualTo(nISd)) {
+                if (bottomLeft.IsAlmostEqualTo(bottomRight)
+                    || bottomRight.IsAlmostEqualTo(topRight)
+                    || topRight.IsAlmostEqualTo(topLeft)
+                    || topLeft.IsAlmostEqualTo(bottomLeft)) {
                     return null;
                 }
 
-                nISd = transform.OfPoint(nISd);
-                nISd = m_revitUtils.Project(geomPlane, nISd);
-                nISn = transform.OfPoint(nISn);
-                nISn = m_revitUtils.Project(geomPlane, nISn);
-                nINn = transform.OfPoint(nINn);
-                nINn = m_revitUtils.Project(geomPlane, nINn);
-                nIN = transform.OfPoint(nIN);
-                nIN = m_revitUtils.Project(geomPlane, nIN);
+                bottomLeft = transform.OfPoint(bottomLeft);
+                bottomLeft = m_revitUtils.Project(geomPlane, bottomLeft);
+                bottomRight = transform.OfPoint(bottomRight);
+                bottomRight = m_revitUtils.Project(geomPlane, bottomRight);
+                topRight = transform.OfPoint(topRight);
+                topRight = m_revitUtils.Project(geomPlane, topRight);
+                topLeft = transform.OfPoint(topLeft);
+                topLeft = m_revitUtils.Project(geomPlane, topLeft);
 
-                outerCurves.Append(Line.CreateBound(nISd, nISn));
-                outerCurves.Append(Line.CreateBound(nISn, nINn));
-                outerCurves.Append(Line.CreateBound(nINn, nIN));
-                outerCurves.Append(Line.CreateBound(nIN, nISd));
+                innerCurves.Append(Line.CreateBound(bottomLeft, bottomRight));
+                innerCurves.Append(Line.CreateBound(bottomRight, topRight));
+                innerCurves.Append(Line.CreateBound(topRight, topLeft));
+                innerCurves.Append(Line.CreateBound(topLeft, bottomLeft));
 
-                curvesList.Append(outerCurves);
+                curvesList.Append(innerCurves);
 
                 profile = curvesList;
             }
-            catch (Exception loop) {
-                throw loop;
+            catch (Exception ex) {
+                throw ex;
             }
 
             return profile;
@@ -1587,38 +1587,38 @@ namespace Schaltschrank
 
                 CurveArray curves = new CurveArray();
 
-                XYZ nISd = new XYZ(-x * 0.5, -y * 0.5, 0);
-                XYZ nISn = new XYZ(x * 0.5, -y * 0.5, 0);
-                XYZ nINn = new XYZ(x * 0.5, y * 0.5, 0);
-                XYZ nIN = new XYZ(-x * 0.5, y * 0.5, 0);
+                XYZ bottomLeft = new XYZ(-x * 0.5, -y * 0.5, 0);
+                XYZ bottomRight = new XYZ(x * 0.5, -y * 0.5, 0);
+                XYZ topRight = new XYZ(x * 0.5, y * 0.5, 0);
+                XYZ topLeft = new XYZ(-x * 0.5, y * 0.5, 0);
 
-                if (nISd.IsAlmostEqualTo(nISn)
-                    || nISn.IsAlmostEqualTo(nINn)
-                    || nINn.IsAlmostEqualTo(nIN)
-                    || nIN.IsAlmostEqualTo(nISd)) {
+                if (bottomLeft.IsAlmostEqualTo(bottomRight)
+                    || bottomRight.IsAlmostEqualTo(topRight)
+                    || topRight.IsAlmostEqualTo(topLeft)
+                    || topLeft.IsAlmostEqualTo(bottomLeft)) {
                     return null;
                 }
 
-                nISd = transform.OfPoint(nISd);
-                nISd = m_revitUtils.Project(geomPlane, nISd);
-                nISn = transform.OfPoint(nISn);
-                nISn = m_revitUtils.Project(geomPlane, nISn);
-                nINn = transform.OfPoint(nINn);
-                nINn = m_revitUtils.Project(geomPlane, nINn);
-                nIN = transform.OfPoint(nIN);
-                nIN = m_revitUtils.Project(geomPlane, nIN);
+                bottomLeft = transform.OfPoint(bottomLeft);
+                bottomLeft = m_revitUtils.Project(geomPlane, bottomLeft);
+                bottomRight = transform.OfPoint(bottomRight);
+                bottomRight = m_revitUtils.Project(geomPlane, bottomRight);
+                topRight = transform.OfPoint(topRight);
+                topRight = m_revitUtils.Project(geomPlane, topRight);
+                topLeft = transform.OfPoint(topLeft);
+                topLeft = m_revitUtils.Project(geomPlane, topLeft);
 
-                curves.Append(Line.CreateBound(nISd, nISn));
-                curves.Append(Line.CreateBound(nISn, nINn));
-                curves.Append(Line.CreateBound(nINn, nIN));
-                curves.Append(Line.CreateBound(nIN, nISd));
+                curves.Append(Line.CreateBound(bottomLeft, bottomRight));
+                curves.Append(Line.CreateBound(bottomRight, topRight));
+                curves.Append(Line.CreateBound(topRight, topLeft));
+                curves.Append(Line.CreateBound(topLeft, bottomLeft));
 
                 curvesList.Append(curves);
 
                 profile = curvesList;
             }
-            catch (Exception loop) {
-                throw loop;
+            catch (Exception ex) {
+                throw ex;
             }
 
             return profile;
@@ -1656,9 +1656,9 @@ namespace Schaltschrank
 
                     trans.Commit();
                 }
-                catch (Exception loop) {
+                catch (Exception ex) {
                     trans.RollBack();
-                    throw loop;
+                    throw ex;
                 }
             }
 
@@ -1719,9 +1719,9 @@ namespace Schaltschrank
 
                     trans.Commit();
                 }
-                catch (Exception loop) {
+                catch (Exception ex) {
                     trans.RollBack();
-                    throw loop;
+                    throw ex;
                 }
             }
 
@@ -1755,10 +1755,10 @@ namespace Schaltschrank
                     rev = null;
                 }
             }
-            catch (Exception loop) {
+            catch (Exception ex) {
                 st.RollBack();
                 rev = null;
-                throw loop;
+                throw ex;
             }
 
             return rev;
