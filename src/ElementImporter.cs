@@ -147,7 +147,7 @@ namespace Schaltschrank
 
         public void generateContent(IfcElectricDistributionBoard board, string boardName)
         {
-            if (importAsGroup(board as IfcElement))
+            if (importAsGroup(board))
             {
                 generateFields(m_mainDoc, board, boardName, 2);
                 generateProvisionsForVoid(board);
@@ -179,7 +179,7 @@ namespace Schaltschrank
                             if (buildingElemPart != null)
                             {
                                 FieldImporter fieldImporter = new FieldImporter(m_mainDoc);
-                                fieldImporter.init(m_context, m_doc, buildingElemPart as IfcElement, trafoName);
+                                fieldImporter.init(m_context, m_doc, buildingElemPart, trafoName);
                                 if (fieldImporter.generateField(inverseParentPlacement, new List<IfcDistributionPort>(), true))
                                 {
                                     success = true;
@@ -307,10 +307,10 @@ namespace Schaltschrank
                         IfcElectricDistributionBoard nestedBoard = subSubAggrs.get(j) as IfcElectricDistributionBoard;
                         if (nestedBoard != null)
                         {
-                            if (importAsGroup(board as IfcElement))
+                            if (importAsGroup(board))
                             {
                                 FieldImporter fieldImporter = new FieldImporter(m_mainDoc);
-                                fieldImporter.init(m_context, parentDoc, nestedBoard as IfcElement, boardName);
+                                fieldImporter.init(m_context, parentDoc, nestedBoard, boardName);
                                 Transform trans = m_ifcUtils.getGlobalPlacement(nestedBoard.getObjectPlacement());
                                 if (fieldImporter.generateField(trans.Inverse, ports, labelLevelCount > 0))
                                 {
@@ -323,7 +323,7 @@ namespace Schaltschrank
                             }
                             else { 
                                 FieldImporter fieldImporter = new FieldImporter(m_mainDoc);
-                                fieldImporter.init(m_context, parentDoc, nestedBoard as IfcElement, boardName);
+                                fieldImporter.init(m_context, parentDoc, nestedBoard, boardName);
                                 Transform trans = m_ifcUtils.getGlobalPlacement(nestedBoard.getObjectPlacement());
                                 if (fieldImporter.generateField(trans.Inverse, ports, labelLevelCount > 0))
                                 {
@@ -505,7 +505,6 @@ namespace Schaltschrank
         {
             bool success = false;
             Transform relativePlacement = inverseParentPlacement * m_ifcUtils.getGlobalPlacement(proxy.getObjectPlacement());
-            XYZ vv2 = relativePlacement.OfVector(XYZ.BasisZ);
 
             IfcProductDefinitionShape pr = proxy.getRepresentation() as IfcProductDefinitionShape;
             if (pr != null)
@@ -641,7 +640,7 @@ namespace Schaltschrank
             voltage = 0;
             current = 0;
 
-            var dict = m_ifcUtils.getStringProperties("Pset_ElectricalDeviceCommon", port as IfcObject);
+            var dict = m_ifcUtils.getStringProperties("Pset_ElectricalDeviceCommon", port);
 
             if (dict != null)
             {
@@ -721,45 +720,45 @@ namespace Schaltschrank
         private bool importProperties(IfcTransformer transformer)
         {
             // get properties
-            var dictTypeInfo = m_ifcUtils.getStringProperties("Pset_ManufacturerTypeInformation", transformer as IfcObject);
+            var dictTypeInfo = m_ifcUtils.getStringProperties("Pset_ManufacturerTypeInformation", transformer);
             
-            var dictProductProperties = m_ifcUtils.getStringProperties("Pset_TransformerTypeCommon", transformer as IfcObject);
-            var dictTrafoProperties = m_ifcUtils.getStringProperties("FITFORMER_ECO2", transformer as IfcObject);
+            var dictProductProperties = m_ifcUtils.getStringProperties("Pset_TransformerTypeCommon", transformer);
+            var dictTrafoProperties = m_ifcUtils.getStringProperties("FITFORMER_ECO2", transformer);
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("FITFORMER", transformer as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("FITFORMER", transformer);
             }
             if(dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_BASIC_ECO", transformer as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_BASIC_ECO", transformer);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_BASIC_ECO2", transformer as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_BASIC_ECO2", transformer);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_ECO", transformer as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_ECO", transformer);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_ECO2", transformer as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_ECO2", transformer);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_BASIC", transformer as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_BASIC", transformer);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_CONVERTER", transformer as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL_CONVERTER", transformer);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL", transformer as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("GEAFOL", transformer);
             }
             if (dictTrafoProperties == null)
             {
-                dictTrafoProperties = m_ifcUtils.getStringProperties("TRAFO", transformer as IfcObject);
+                dictTrafoProperties = m_ifcUtils.getStringProperties("TRAFO", transformer);
             }
 
             return m_revitUtils.importPropertiesCore(m_doc, dictTypeInfo, dictProductProperties, dictTrafoProperties);
@@ -768,9 +767,9 @@ namespace Schaltschrank
         private bool importProperties(IfcBuildingElementProxy wallBox)
         {
             // get properties
-            var dictTypeInfo = m_ifcUtils.getStringProperties("Pset_ManufacturerTypeInformation", wallBox as IfcObject);
-            var dictProductProperties = m_ifcUtils.getStringProperties("Product Properties", wallBox as IfcObject);
-            var dictBoardProperties = m_ifcUtils.getStringProperties("Electric Distribution Board Properties", wallBox as IfcObject);
+            var dictTypeInfo = m_ifcUtils.getStringProperties("Pset_ManufacturerTypeInformation", wallBox);
+            var dictProductProperties = m_ifcUtils.getStringProperties("Product Properties", wallBox);
+            var dictBoardProperties = m_ifcUtils.getStringProperties("Electric Distribution Board Properties", wallBox);
 
             return m_revitUtils.importPropertiesCore(m_doc, dictTypeInfo, dictProductProperties, dictBoardProperties);
         }
@@ -778,9 +777,9 @@ namespace Schaltschrank
         private bool importProperties(IfcElectricDistributionBoard board)
         {
             // get properties
-            var dictTypeInfo = m_ifcUtils.getStringProperties("Pset_ManufacturerTypeInformation", board as IfcObject);
-            var dictProductProperties = m_ifcUtils.getStringProperties("Product Properties", board as IfcObject);
-            var dictBoardProperties = m_ifcUtils.getStringProperties("Electric Distribution Board Properties", board as IfcObject);
+            var dictTypeInfo = m_ifcUtils.getStringProperties("Pset_ManufacturerTypeInformation", board);
+            var dictProductProperties = m_ifcUtils.getStringProperties("Product Properties", board);
+            var dictBoardProperties = m_ifcUtils.getStringProperties("Electric Distribution Board Properties", board);
 
             return m_revitUtils.importPropertiesCore(m_doc, dictTypeInfo, dictProductProperties, dictBoardProperties);
         }
@@ -789,7 +788,7 @@ namespace Schaltschrank
         {
             bool shouldBeGroup = false;
 
-            var dictBoardProperties = m_ifcUtils.getStringProperties("Electric Distribution Board Properties", board as IfcObject);
+            var dictBoardProperties = m_ifcUtils.getStringProperties("Electric Distribution Board Properties", board);
             if (dictBoardProperties != null)
             {
                 shouldBeGroup = dictBoardProperties.ContainsKey("Siemens_Import_Preference");
@@ -800,9 +799,9 @@ namespace Schaltschrank
         public bool importPropertiesAsSharedParameters(IfcElectricDistributionBoard board, GroupType groupType)
         {
             // get properties
-            var dictTypeInfo = m_ifcUtils.getStringProperties("Pset_ManufacturerTypeInformation", board as IfcObject);
-            var dictProductProperties = m_ifcUtils.getStringProperties("Product Properties", board as IfcObject);
-            var dictBoardProperties = m_ifcUtils.getStringProperties("Electric Distribution Board Properties", board as IfcObject);
+            var dictTypeInfo = m_ifcUtils.getStringProperties("Pset_ManufacturerTypeInformation", board);
+            var dictProductProperties = m_ifcUtils.getStringProperties("Product Properties", board);
+            var dictBoardProperties = m_ifcUtils.getStringProperties("Electric Distribution Board Properties", board);
 
             bool success = m_revitUtils.importPropertiesAsSharedParameters(groupType, dictTypeInfo, dictProductProperties, dictBoardProperties);
 

@@ -112,10 +112,6 @@ namespace Schaltschrank {
 			bool ret = false;
 			List<IfcDistributionPort> localPorts = getLocalPorts(m_part);
 
-			Transform partPlacement = m_ifcUtils.getGlobalPlacement(m_part.getObjectPlacement());
-			Transform part_pt = inverseParentPlacement * partPlacement;
-			Transform pt = partPlacement.Inverse;
-
 			string partName = m_part.getName().ToString();
 
 			ModelTextType pMTT = new FilteredElementCollector(m_doc).OfClass(typeof(ModelTextType)).First() as ModelTextType;
@@ -129,7 +125,7 @@ namespace Schaltschrank {
 					SketchPlane labelPlane = null;
 
 					BoundingBoxXYZ bBoxRelativeToParent = null;
-					if(generateRevitGeometry(m_part as IfcProduct, inverseParentPlacement, out center_pt, out labelPlane, out bBoxRelativeToParent)) {
+					if(generateRevitGeometry(m_part, inverseParentPlacement, out center_pt, out labelPlane, out bBoxRelativeToParent)) {
 
 						// labels
 						if(createLabel && labelPlane != null && center_pt != null) {
@@ -226,9 +222,6 @@ namespace Schaltschrank {
 			List<IfcDistributionPort> generatedPorts = new List<IfcDistributionPort>();
 
 			foreach(IfcDistributionPort port in ports) {
-				Transform portPlacement = m_ifcUtils.getGlobalPlacement(port.getObjectPlacement());
-
-				Transform port_pt = inverseParentPlacement * portPlacement;
 				generatedPorts.Add(port);
 				generatePort(port, inverseParentPlacement);
 			}
@@ -242,7 +235,6 @@ namespace Schaltschrank {
 			bool ret = false;
 			Transform pt = inverseParentPlacement * m_ifcUtils.getGlobalPlacement(port.getObjectPlacement());
 			XYZ openDir = pt.OfVector(XYZ.BasisZ);
-			string debugName = port.getName().ToString();
 			IfcProductDefinitionShape shape = port.getRepresentation() as IfcProductDefinitionShape;
 			if(null != shape) {
 				LIST reps = shape.getRepresentations();
@@ -260,10 +252,7 @@ namespace Schaltschrank {
 							if(isBusbar(port)) {
 								PlanarFace flatF = m_revitUtils.GetPlanarFaceByNormal(generatedGeoms.Keys.ElementAt(0), openDir);
 
-								ConnectorElement connDuct = m_connectorImporter.CreateDuctConnector(m_doc, flatF);
-								Autodesk.Revit.DB.XYZ connDuctDirection = connDuct.CoordinateSystem.BasisX.Normalize();
-
-								double angleRad = pt.BasisX.Normalize().DistanceTo(connDuctDirection);
+								m_connectorImporter.CreateDuctConnector(m_doc, flatF);
 							}
 
 							ret = true;
@@ -277,7 +266,7 @@ namespace Schaltschrank {
 
 		private bool isBusbar(IfcDistributionPort port) {
 			bool ret = true;
-			Dictionary<string, string> portProps = m_ifcUtils.getStringProperties("Product Properties", port as IfcObject);
+			Dictionary<string, string> portProps = m_ifcUtils.getStringProperties("Product Properties", port);
 			if(null != portProps && portProps.ContainsKey(RevitUtils.BUSBAR_HEAD_CONNECTION_NAME) && portProps[RevitUtils.BUSBAR_HEAD_CONNECTION_NAME] == "false") {
 				ret = false;
 			}
@@ -285,7 +274,7 @@ namespace Schaltschrank {
 			if(ret) {
 				// these properties can also be included here (it's the same schema as for generic distribution elements),
 				//  so we'll check to make sure if that was the approach taken
-				portProps = m_ifcUtils.getStringProperties("Pset_DistributionPortCommon", port as IfcObject);
+				portProps = m_ifcUtils.getStringProperties("Pset_DistributionPortCommon", port);
 				if(null != portProps && portProps.ContainsKey(RevitUtils.BUSBAR_HEAD_CONNECTION_NAME) && portProps[RevitUtils.BUSBAR_HEAD_CONNECTION_NAME] == "false") {
 					ret = false;
 				}
@@ -315,7 +304,6 @@ namespace Schaltschrank {
 			bBoxRelativeToParent = null;
 
 			if(product.getRepresentation() is IfcProductDefinitionShape) {
-				Transform pt = m_ifcUtils.getGlobalPlacement(product.getObjectPlacement());
 				Dictionary<Element, ShapeProperties> created = m_shapeImporter.generateBodyRecursive(product, inverseParentPlacement, null);
 
 				if(created.Count > 0) {
@@ -446,7 +434,7 @@ namespace Schaltschrank {
 		}
 
 		private bool importProperties(IfcElement part) {
-			Dictionary<string, string> map = m_ifcUtils.getStringProperties("Electric Distribution Panel Properties", part as IfcObject);
+			Dictionary<string, string> map = m_ifcUtils.getStringProperties("Electric Distribution Panel Properties", part);
 
 			return m_revitUtils.importPropertiesCore(m_doc, null, null, map);
 		}

@@ -22,24 +22,21 @@ namespace Schaltschrank
                 IfcStyledItem styledItem = geomItem.getStyledByItem_Inverse().get(0) as IfcStyledItem;
                 if (styledItem != null)
                 {
-                    if (styledItem != null)
+                    IfcSurfaceStyle surfaceStyle = (styledItem as IfcStyledItem.Ifc4).getStyles().get(0) as IfcSurfaceStyle;
+                    if (surfaceStyle != null)
                     {
-                        IfcSurfaceStyle surfaceStyle = (styledItem as IfcStyledItem.Ifc4).getStyles().get(0) as IfcSurfaceStyle;
-                        if (surfaceStyle != null)
+                        IfcSurfaceStyleRendering surfaceStyleRendering = surfaceStyle.getStyles().get(0) as IfcSurfaceStyleRendering;
+                        if (surfaceStyleRendering != null)
                         {
-                            IfcSurfaceStyleRendering surfaceStyleRendering = surfaceStyle.getStyles().get(0) as IfcSurfaceStyleRendering;
-                            if (surfaceStyleRendering != null)
+                            IfcColourRgb colorRgb = surfaceStyleRendering.getSurfaceColour();
+                            if (colorRgb != null)
                             {
-                                IfcColourRgb colorRgb = surfaceStyleRendering.getSurfaceColour();
-                                if (colorRgb != null)
+                                double r = Math.Round(colorRgb.getRed().getValue() * 255);
+                                double g = Math.Round(colorRgb.getGreen().getValue() * 255);
+                                double b = Math.Round(colorRgb.getBlue().getValue() * 255);
+                                if (!(r == 0 && g == 0 && b == 0))
                                 {
-                                    double r = Math.Round(colorRgb.getRed().getValue() * 255);
-                                    double g = Math.Round(colorRgb.getGreen().getValue() * 255);
-                                    double b = Math.Round(colorRgb.getBlue().getValue() * 255);
-                                    if (!(r == 0 && g == 0 && b == 0))
-                                    {
-                                        color = new Color(Convert.ToByte(r), Convert.ToByte(g), Convert.ToByte(b));
-                                    }
+                                    color = new Color(Convert.ToByte(r), Convert.ToByte(g), Convert.ToByte(b));
                                 }
                             }
                         }
@@ -243,8 +240,6 @@ namespace Schaltschrank
             com.apstex.step.core.LIST directionRatios = direction.getDirectionRatios();
             if (directionRatios.size() == 3)
             {
-                string type = directionRatios.get(0).GetType().Name;
-
                 com.apstex.step.core.DOUBLE x = directionRatios.get(0) as com.apstex.step.core.DOUBLE;
                 com.apstex.step.core.DOUBLE y = directionRatios.get(1) as com.apstex.step.core.DOUBLE;
                 com.apstex.step.core.DOUBLE z = directionRatios.get(2) as com.apstex.step.core.DOUBLE;
@@ -253,8 +248,6 @@ namespace Schaltschrank
             }
             else if (directionRatios.size() == 2)
             {
-                string type = directionRatios.get(0).GetType().Name;
-
                 com.apstex.step.core.DOUBLE x = directionRatios.get(0) as com.apstex.step.core.DOUBLE;
                 com.apstex.step.core.DOUBLE y = directionRatios.get(1) as com.apstex.step.core.DOUBLE;
 

@@ -181,31 +181,16 @@ namespace Schaltschrank
 			bool result = false;
 			bBox = null;
 
-			IfcShapeRepresentation ifcRepresentation = representation as IfcShapeRepresentation;
-			if (ifcRepresentation != null)
+			if (representation != null)
 			{
-				String representationIdentifier = ifcRepresentation.getRepresentationIdentifier().ToString();
+				String representationIdentifier = representation.getRepresentationIdentifier().ToString();
 				if (representationIdentifier.Equals("Body") || representationIdentifier.Equals("Clearance"))
 				{
-					Dictionary<Element, ShapeProperties> dic = m_shapeImporter.generateBody(ifcRepresentation, relativePlacement);
+					Dictionary<Element, ShapeProperties> dic = m_shapeImporter.generateBody(representation, relativePlacement);
 					if (dic.Count > 0)
 					{
 						if (representationIdentifier.Equals("Body"))
 						{
-							List<Extrusion> extrusionList = new List<Extrusion>();
-							foreach (KeyValuePair<Element, ShapeProperties> entry in dic)
-							{
-								Extrusion extrusion = entry.Key as Extrusion;
-								if (extrusion != null)
-								{
-									SketchPlane sketchPlane = extrusion.Sketch.SketchPlane;
-									if (sketchPlane.GetPlane().Normal.IsAlmostEqualTo(new XYZ(0, 0, 1)) || sketchPlane.GetPlane().Normal.IsAlmostEqualTo(new XYZ(0, 0, -1)))
-									{
-										extrusionList.Add(extrusion);
-									}
-								}
-							}
-
 							foreach (KeyValuePair<Element, ShapeProperties> entry in dic)
 							{
 								if (bBox == null)

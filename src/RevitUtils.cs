@@ -159,7 +159,6 @@ namespace Schaltschrank
 
         public void setPositioningToNestedFamily(Autodesk.Revit.DB.Document familyDoc)
         {
-            Autodesk.Revit.DB.FamilyManager familyMgr = familyDoc.FamilyManager;
             Autodesk.Revit.DB.Family family = familyDoc.OwnerFamily;
             Autodesk.Revit.DB.Parameter placeOnLvlPara = family.get_Parameter(BuiltInParameter.FAMILY_ALWAYS_VERTICAL); 
             Autodesk.Revit.DB.Parameter hostedPara = family.get_Parameter(BuiltInParameter.FAMILY_WORK_PLANE_BASED);
@@ -313,7 +312,6 @@ namespace Schaltschrank
             {
                 return null;
             }
-            Category familyCategory = doc.OwnerFamily.FamilyCategory;
             Category subCategory = getOrCreateSubCategory(doc, categoryName, color, transparency);
       
             using (Transaction tx = new Transaction(doc))
@@ -493,12 +491,11 @@ namespace Schaltschrank
 
         public ReferencePlane createReferencePlane(Document doc, XYZ origin, XYZ localXVec, XYZ normal)
         {
-            XYZ planeOrigin = origin;
-            XYZ tmp = origin + localXVec;
+            XYZ freeEnd = origin + localXVec;
 
             try
             {
-                return doc.FamilyCreate.NewReferencePlane(planeOrigin, tmp, localXVec.CrossProduct(normal), null);
+                return doc.FamilyCreate.NewReferencePlane(origin, freeEnd, localXVec.CrossProduct(normal), null);
             }
             catch
             {
@@ -847,7 +844,6 @@ namespace Schaltschrank
 
             try
             {
-                CreateCubeImpl();
                 Solid sol = CreateCubeImpl().GetResult();
 
                 if (sol != null)
@@ -879,7 +875,7 @@ namespace Schaltschrank
                                 tx.RollBack();
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                            
 
@@ -1061,11 +1057,8 @@ namespace Schaltschrank
         {
             XYZ orig = transformation.Origin;
             XYZ basisX = transformation.BasisX.Normalize();
-            double lenX = basisX.GetLength();
             XYZ basisY = transformation.BasisY.Normalize();
-            double lenY = basisY.GetLength();
             XYZ basisZ = transformation.BasisZ.Normalize();
-            double lenZ = basisZ.GetLength();
             translation = new XYZ(orig.X, orig.Y, orig.Z);
             scaling = new XYZ(transformation.Scale, transformation.Scale, transformation.Scale);
 
@@ -1131,7 +1124,7 @@ namespace Schaltschrank
                     doc.Create.NewModelCurve(arc, sketchPlane);
                     tx.Commit();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     tx.RollBack();
                 }

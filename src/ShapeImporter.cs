@@ -211,17 +211,13 @@ namespace Schaltschrank
                     profileDef as IfcRectangleHollowProfileDef;
                 if (rectHollow != null) {
                     double xDim = m_ifcUtils.getLengthMeasureValue(
-                            rectHollow.getXDim()
-                                as IfcLengthMeasure);
+                            rectHollow.getXDim());
                     double yDim = m_ifcUtils.getLengthMeasureValue(
-                            rectHollow.getYDim()
-                                as IfcLengthMeasure);
+                            rectHollow.getYDim());
                     double thickness = m_ifcUtils.getLengthMeasureValue(
-                            rectHollow.getWallThickness()
-                                as IfcLengthMeasure);
+                            rectHollow.getWallThickness());
                     Transform profileLocation = m_ifcUtils.getAxis2Placement(
-                            rectHollow.getPosition()
-                                as IfcAxis2Placement);
+                            rectHollow.getPosition());
                     Transform curveTransform =
                         localPlacement.Multiply(profileLocation);
 
@@ -238,14 +234,11 @@ namespace Schaltschrank
                     profileDef as IfcRectangleProfileDef;
                 if (rect != null) {
                     double xDim = m_ifcUtils.getLengthMeasureValue(
-                            rect.getXDim()
-                                as IfcLengthMeasure);
+                            rect.getXDim());
                     double yDim = m_ifcUtils.getLengthMeasureValue(
-                            rect.getYDim()
-                                as IfcLengthMeasure);
+                            rect.getYDim());
                     Transform profileLocation = m_ifcUtils.getAxis2Placement(
-                            rect.getPosition()
-                                as IfcAxis2Placement);
+                            rect.getPosition());
                     Transform curveTransform =
                         localPlacement.Multiply(profileLocation);
 
@@ -261,17 +254,14 @@ namespace Schaltschrank
                     profileDef as IfcCircleHollowProfileDef;
                 if (circleHollow != null) {
                     Transform profileLocation = m_ifcUtils.getAxis2Placement(
-                            circleHollow.getPosition()
-                                as IfcAxis2Placement);
+                            circleHollow.getPosition());
                     Transform curveTransform =
                         localPlacement.Multiply(profileLocation);
 
                     double outerRadius = m_ifcUtils.getLengthMeasureValue(
-                            circleHollow.getRadius()
-                                as IfcLengthMeasure);
+                            circleHollow.getRadius());
                     double thickness = m_ifcUtils.getLengthMeasureValue(
-                            circleHollow.getWallThickness()
-                                as IfcLengthMeasure);
+                            circleHollow.getWallThickness());
                     double innerRadius = outerRadius - thickness;
 
                     profile = generateHollowCircleProfileCurves(
@@ -286,14 +276,12 @@ namespace Schaltschrank
                     profileDef as IfcCircleProfileDef;
                 if (circle != null) {
                     Transform profileLocation = m_ifcUtils.getAxis2Placement(
-                            circle.getPosition()
-                                as IfcAxis2Placement);
+                            circle.getPosition());
                     Transform curveTransform =
                         localPlacement.Multiply(profileLocation);
 
                     double radius = m_ifcUtils.getLengthMeasureValue(
-                            circle.getRadius()
-                                as IfcLengthMeasure);
+                            circle.getRadius());
 
                     profile = generateCircleProfileCurves(
                             radius, curveTransform);
@@ -377,8 +365,7 @@ namespace Schaltschrank
                             if (circle != null) {
                                 double outerCircleRadius =
                                     m_ifcUtils.getLengthMeasureValue(
-                                        circle.getRadius()
-                                            as IfcLengthMeasure);
+                                        circle.getRadius());
                                 Tuple<Transform, double, List<XYZ>, bool> outerCircle =
                                     new Tuple<Transform, double, List<XYZ>, bool>(
                                         localPlacement.Multiply(
@@ -465,8 +452,7 @@ namespace Schaltschrank
                                             if (circle != null) {
                                                 double outerCircleRadius =
                                                     m_ifcUtils.getLengthMeasureValue(
-                                                        circle.getRadius()
-                                                            as IfcLengthMeasure);
+                                                        circle.getRadius());
                                                 Tuple<Transform, double, List<XYZ>, bool> outerSegment =
                                                     new Tuple<Transform, double, List<XYZ>, bool>(
                                                         localPlacement.Multiply(
@@ -500,8 +486,7 @@ namespace Schaltschrank
                                 if (circle != null) {
                                     double innerCircleRadius =
                                         m_ifcUtils.getLengthMeasureValue(
-                                            circle.getRadius()
-                                                as IfcLengthMeasure);
+                                            circle.getRadius());
                                     Tuple<Transform, double, List<XYZ>, bool> innerCircle =
                                         new Tuple<Transform, double, List<XYZ>, bool>(
                                             localPlacement.Multiply(
@@ -586,8 +571,7 @@ namespace Schaltschrank
                                                 if (circle != null) {
                                                     double innerCircleRadius =
                                                         m_ifcUtils.getLengthMeasureValue(
-                                                            circle.getRadius()
-                                                                as IfcLengthMeasure);
+                                                            circle.getRadius());
                                                     Tuple<Transform, double, List<XYZ>, bool> innerSegment =
                                                         new Tuple<Transform, double, List<XYZ>, bool>(
                                                             localPlacement.Multiply(
@@ -631,7 +615,6 @@ namespace Schaltschrank
                 IfcArbitraryClosedProfileDef arb =
                     profileDef as IfcArbitraryClosedProfileDef;
                 if (arb != null) {
-                    IfcCurve uprofileCurve = arb.getOuterCurve();
                     CurveArray curveLoop =
                         generateCurveLoop(
                             arb.getOuterCurve() as IfcBoundedCurve,
@@ -796,8 +779,7 @@ namespace Schaltschrank
                     axis.getLocation());
 
             Transform localPlacement = m_ifcUtils.getAxis2Placement(
-                    revo.getPosition()
-                        as IfcAxis2Placement);
+                    revo.getPosition());
             Transform currentPlacement = relativePlacement.Multiply(
                     localPlacement);
 
@@ -859,14 +841,13 @@ namespace Schaltschrank
                     extr.getExtrudedDirection()
                 );
             Transform localPlacement = m_ifcUtils.getAxis2Placement(
-                    extr.getPosition()
-                        as IfcAxis2Placement);
+                    extr.getPosition());
             Transform currentPlacement = relativePlacement.Multiply(
                     localPlacement);
             direction = currentPlacement.OfVector(
                     direction);
 
-            double depth = m_ifcUtils.getLengthMeasureValue((object)extr.getDepth() as IfcLengthMeasure);
+            double depth = m_ifcUtils.getLengthMeasureValue(extr.getDepth());
 
             if (extr.getSweptArea() is IfcCompositeProfileDef) {
                 foreach (IfcProfileDef profile in (extr.getSweptArea() as IfcCompositeProfileDef).getProfiles()) {
@@ -918,10 +899,6 @@ namespace Schaltschrank
                         relativePlacement,
                         materialId
                     ).GetBuildResult();
-
-                for (int i = 0; i < result.GetNumberOfFaceSets(); i++) {
-                    var issues = result.GetIssuesForFaceSet(i);
-                }
             }
             catch (Exception) { }
 
@@ -1863,8 +1840,7 @@ namespace Schaltschrank
 
                 int last = indexMap[indexes[indexes.Count - 1]];
                 foreach (int i in indexes) {
-                    int j = i;
-                    j = indexMap[j];
+                    int j = indexMap[i];
                     if (last != j) {
                         cur_points.Add(built_points[j]);
                     }

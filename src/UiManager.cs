@@ -31,8 +31,6 @@ namespace Schaltschrank
 
         public static void createUserInterface(UIControlledApplication application)
         {
-            string IFCAPIPath = Assembly.GetAssembly(typeof(Command)).Location;
-
             addRibbonTab(application, UiManager.s_tabId);
             RibbonPanel board_panel = application.CreateRibbonPanel(UiManager.s_tabId, UiManager.s_panelId);
             addPushbutton<Command>(UiManager.s_commandId, "Import Electric Distribution Boards", board_panel, "IfcImport_32x32.png");

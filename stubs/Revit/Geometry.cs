@@ -407,13 +407,6 @@ namespace Autodesk.Revit.DB
 		public TessellatedFace(IList<XYZ> outerLoopVertices, ElementId materialId) { m_loop = outerLoopVertices.ToList(); }
 	}
 
-	public class TessellatedBuildIssue
-	{
-		readonly string m_text;
-		internal TessellatedBuildIssue(string text) { m_text = text; }
-		public override string ToString() => m_text;
-	}
-
 	public class TessellatedShapeBuilder
 	{
 		readonly List<List<TessellatedFace>> m_sets = new List<List<TessellatedFace>>();
@@ -448,22 +441,13 @@ namespace Autodesk.Revit.DB
 		public void Build()
 		{
 			var objects = new List<GeometryObject>();
-			var issues = new List<IList<TessellatedBuildIssue>>();
 			bool meshes = false;
 			foreach (var set in m_sets)
 			{
-				var setIssues = new List<TessellatedBuildIssue>();
-				issues.Add(setIssues);
 				var loops = set.Select(f => distinct(f.m_loop)).Where(l => l.Count >= 3).ToList();
 				if (loops.Count == 0)
-				{
-					setIssues.Add(new TessellatedBuildIssue("The face set has no faces."));
 					continue;
-				}
-				bool closed = isClosed(loops);
-				if (!closed)
-					setIssues.Add(new TessellatedBuildIssue("The face set does not enclose a volume."));
-				if (closed && Target != TessellatedShapeBuilderTarget.Mesh)
+				if (isClosed(loops) && Target != TessellatedShapeBuilderTarget.Mesh)
 				{
 					var solid = new Solid(loops.Select(face));
 					solid.m_points.AddRange(loops.SelectMany(l => l));
@@ -476,7 +460,7 @@ namespace Autodesk.Revit.DB
 				}
 			}
 			m_result = new TessellatedShapeBuilderResult(objects.Count == 0 ? TessellatedShapeBuilderOutcome.Nothing
-				: meshes ? TessellatedShapeBuilderOutcome.Mesh : TessellatedShapeBuilderOutcome.Solid, objects, issues);
+				: meshes ? TessellatedShapeBuilderOutcome.Mesh : TessellatedShapeBuilderOutcome.Solid, objects);
 		}
 
 		public TessellatedShapeBuilderResult GetBuildResult() =>
@@ -523,17 +507,14 @@ namespace Autodesk.Revit.DB
 	public class TessellatedShapeBuilderResult
 	{
 		readonly List<GeometryObject> m_objects;
-		readonly List<IList<TessellatedBuildIssue>> m_issues;
 
-		internal TessellatedShapeBuilderResult(TessellatedShapeBuilderOutcome outcome, List<GeometryObject> objects, List<IList<TessellatedBuildIssue>> issues)
+		internal TessellatedShapeBuilderResult(TessellatedShapeBuilderOutcome outcome, List<GeometryObject> objects)
 		{
-			Outcome = outcome; m_objects = objects; m_issues = issues;
+			Outcome = outcome; m_objects = objects;
 		}
 
 		public TessellatedShapeBuilderOutcome Outcome { get; }
 		public IList<GeometryObject> GetGeometricalObjects() => m_objects.ToList();
-		public int GetNumberOfFaceSets() => m_issues.Count;
-		public IList<TessellatedBuildIssue> GetIssuesForFaceSet(int setIndex) => m_issues[setIndex];
 	}
 
 	// ---- boundary representation builder: only the add-in's unused cube/face code calls it ----
