@@ -13,7 +13,7 @@ using static Schaltschrank.Tests.Host;
 
 namespace Schaltschrank.Tests
 {
-    // one test for each job of ../shared/PLAN.md
+    // one test for each job the add-in does
     public class JobTests
     {
         const string WallBox = "Wall box2XQ$n5SLP5MBLyL442paFx";
