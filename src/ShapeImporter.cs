@@ -438,14 +438,10 @@ namespace Schaltschrank
                                         if (trimmedCurve != null) {
                                             List<XYZ> trimEndPoints = new List<XYZ>();
                                             foreach (IfcCartesianPoint point in trimmedCurve.getTrim1().OfType<IfcCartesianPoint>()) {
-                                                if (point != null) {
-                                                    trimEndPoints.Add(m_ifcUtils.getPoint(point));
-                                                }
+                                                trimEndPoints.Add(m_ifcUtils.getPoint(point));
                                             }
                                             foreach (IfcCartesianPoint point in trimmedCurve.getTrim2().OfType<IfcCartesianPoint>()) {
-                                                if (point != null) {
-                                                    trimEndPoints.Add(m_ifcUtils.getPoint(point));
-                                                }
+                                                trimEndPoints.Add(m_ifcUtils.getPoint(point));
                                             }
 
                                             IfcCircle circle = trimmedCurve.getBasisCurve() as IfcCircle;
@@ -557,14 +553,10 @@ namespace Schaltschrank
                                             if (trimmedCurve != null) {
                                                 List<XYZ> trimEndPoints = new List<XYZ>();
                                                 foreach (IfcCartesianPoint point in trimmedCurve.getTrim1().OfType<IfcCartesianPoint>()) {
-                                                    if (point != null) {
-                                                        trimEndPoints.Add(m_ifcUtils.getPoint(point));
-                                                    }
+                                                    trimEndPoints.Add(m_ifcUtils.getPoint(point));
                                                 }
                                                 foreach (IfcCartesianPoint point in trimmedCurve.getTrim2().OfType<IfcCartesianPoint>()) {
-                                                    if (point != null) {
-                                                        trimEndPoints.Add(m_ifcUtils.getPoint(point));
-                                                    }
+                                                    trimEndPoints.Add(m_ifcUtils.getPoint(point));
                                                 }
 
                                                 IfcCircle circle = trimmedCurve.getBasisCurve() as IfcCircle;
