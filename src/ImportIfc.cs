@@ -205,10 +205,6 @@ namespace Schaltschrank
 
             string newName = name;
             int count = 0;
-            while (m_revitUtils.getGroup(m_mainDoc, newName) != null)
-            {
-                newName = string.Format(name + " {0:D}", ++count);
-            }
             while (m_revitUtils.getFamily(m_mainDoc, newName) != null || m_revitUtils.getGroup(m_mainDoc, newName) != null)
             {
                 newName = string.Format(name + " {0:D}", ++count);
